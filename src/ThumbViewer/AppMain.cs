@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Windows;
-using ThumbViewer.Common;
-using ThumbViewer.Win32;
+using Common;
+using Win32;
 
 namespace ThumbViewer
 {
@@ -11,6 +11,9 @@ namespace ThumbViewer
 		[STAThread]
 		public static void Main()
 		{
+			// Shift_JIS, used by the batch files and the table output, comes from the code pages.
+			System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
 			// The Setting folder must exist before settings are loaded or saved.
 			if (!Directory.Exists(Function.ToAbsolutePath("Setting")))
 			{

@@ -6,7 +6,7 @@ using System.Reactive.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Common;
-using ThumbViewer.Models.Win32;
+using Win32;
 using Reactive.Bindings;
 using ThumbViewer.ViewModels;
 

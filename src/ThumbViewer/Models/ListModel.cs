@@ -766,7 +766,7 @@ namespace ThumbViewer.Models
 			}
 		}
 
-		public async ValueTask SetFolder(TreeNodeModel node, bool? add, bool recursion = false)
+		public async ValueTask SetFolder(TreeNodeModel node, bool? add = null, bool recursion = false)
 		{
 			int key = 0;
 			// Tells any running refresh to stop before the lock is taken. The refresh releases the

@@ -87,7 +87,7 @@ namespace ThumbViewer.Models
 					//【シェルから項目のデータを取得】データ更新日時
 					var r = Shell.GetFileTime(ref Win32.PKEY.DateModified);
 					// Rebuilds the 64-bit FILETIME from its two 32-bit halves.
-					var temp = System.DateTime.FromFileTime(((long)r.dwHighDateTime << 32) + r.dwLowDateTime);
+					var temp = System.DateTime.FromFileTime(((long)r.dwHighDateTime << 32) + (uint)r.dwLowDateTime);
 					DateModifiedValue = temp.ToBinary();
 					//(作成日時はなし) 
 					DateCreatedValue = 0;

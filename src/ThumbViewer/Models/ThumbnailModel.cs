@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ThumbViewer.ViewModels.Setting;
+using static ThumbViewer.ViewModels.Setting;
 
 namespace ThumbViewer.Models
 {

@@ -501,7 +501,7 @@ namespace ThumbViewer.Models
 							continue;
 						}
 					}
-					if( Setting.TreeOption.Exclude.Value != ExcludeType.なし )
+					if( Setting.TreeOption.Exclude.Value != ExcludeType.除外しない )
 					{
 						foreach( var ex in Setting.TreeOption.ExcludeList )
 						{

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Common;
+using Reactive.Bindings;
 using ThumbViewer.Models;
 
 namespace ThumbViewer.ViewModels

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ThumbViewer.Filer.Utility;
 
 
 namespace ThumbViewer.ViewModels
@@ -67,11 +66,11 @@ namespace ThumbViewer.ViewModels
             switch (act)
             {
                 case DisplayKeyAction.次ページ:
-                    AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.Off) ? 1 : 2);
+                    AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.しない) ? 1 : 2);
                     break;
 
                 case DisplayKeyAction.前ページ:
-                    AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.Off) ? -1 : -2);
+                    AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.しない) ? -1 : -2);
                     break;
 
                 case DisplayKeyAction.次ファイル:
@@ -113,8 +112,8 @@ namespace ThumbViewer.ViewModels
         {
             switch (act)
             {
-                case DisplayClickAction.次ページ: AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.Off) ? 1 : 2); return;
-                case DisplayClickAction.前ページ: AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.Off) ? -1 : -2); return;
+                case DisplayClickAction.次ページ: AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.しない) ? 1 : 2); return;
+                case DisplayClickAction.前ページ: AdvanceRequest((Setting.DisplayOption.Spread.Value == SpreadDisplay.しない) ? -1 : -2); return;
                 case DisplayClickAction.次ファイル: AdvanceRequest(1); return;
                 case DisplayClickAction.前ファイル: AdvanceRequest(-1); return;
                 case DisplayClickAction.次フレーム: AdvanceFrame(1, 1); return;
@@ -283,7 +282,7 @@ namespace ThumbViewer.ViewModels
 
             if (OpenItem(path1, archive_root, org_frames_1, delay_1, out exif_angle_1, out exif_horz_reverse_1))
             {
-                if (Setting.DisplayOption.Spread.Value != SpreadDisplay.Off)
+                if (Setting.DisplayOption.Spread.Value != SpreadDisplay.しない)
                 {
                     name_2 = Common.Function.GetFileName(path2);
                     OpenItem(path2, archive_root, org_frames_2, delay_2, out exif_angle_2, out exif_horz_reverse_2);
@@ -516,7 +515,7 @@ namespace ThumbViewer.ViewModels
             }
 
             /*** リンクして表示 ***/
-            if (Setting.DisplayOption.Expand.Value != SpreadDisplay.Off)
+            if (Setting.DisplayOption.Expand.Value != SpreadDisplay.しない)
             {
                 // Each side with at least two frames is merged into a single strip image. Once
                 // merged, that side has one frame, so its animation and frame stepping stop.

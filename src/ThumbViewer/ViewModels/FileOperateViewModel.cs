@@ -37,6 +37,8 @@ namespace ThumbViewer.ViewModels
                 => OperateRequest(OperateKind.時刻書き換え);
             NewItem.ExecuteRequest += ()
                 => OperateRequest(OperateKind.新規作成);
+            RegexSelection.ExecuteRequest += ()
+                => OperateRequest(OperateKind.パターン選択);
 
             Disposables.Add(Rename);
             Disposables.Add(NewItem);

@@ -218,9 +218,9 @@ namespace ThumbViewer.ViewModels
             // 日英の一括設定
             this.JpnUnifyCommand = new ReactiveCommand();
             this.EngUnifyCommand = new ReactiveCommand();
-            // The request carries the display name (Item1), not the family Source.
-            this.JpnUnifyCommand.Subscribe(() => FontModel.JpnUnifyRequest(FamilyList[JpnFamilyIndex.Value].Item1));
-            this.EngUnifyCommand.Subscribe(() => EngUnifyRequest(FamilyList[EngFamilyIndex.Value].Item1));
+            // The request carries the family Source, which SetJpn and SetEng look up.
+            this.JpnUnifyCommand.Subscribe(() => FontModel.JpnUnifyRequest(FamilyList[JpnFamilyIndex.Value].Item2.Source));
+            this.EngUnifyCommand.Subscribe(() => EngUnifyRequest(FamilyList[EngFamilyIndex.Value].Item2.Source));
 
             // フォントサイズの反映
             this.JpnFamily.PropertyChanged += (_, __) => FontSizeChanged();

@@ -377,7 +377,7 @@ namespace ThumbViewer.ViewModels
         public void OnMouseUp(object sender, MouseButtonEventArgs e, int region)
         {
             if (Mouse.Captured != sender) return;
-            if (e.GetMouseState() != MouseState.Release) return;
+            if (e.GetMouseState() != MouseState.Up) return;
 
             Mouse.Capture(null);
             guard_timer.Stop();
@@ -868,10 +868,12 @@ namespace ThumbViewer.ViewModels
 
                 case FileWheelAction.スクロール_先頭:
                     pos = 0;
+                    flag = true;
                     break;
 
                 case FileWheelAction.スクロール_末尾:
                     pos = ScrollMax.Value;
+                    flag = true;
                     break;
 
                 case FileWheelAction.フォーカス_前:
@@ -891,8 +893,7 @@ namespace ThumbViewer.ViewModels
                     break;
             }
 
-            // Only scroll actions set flag. Jumps to the top or end change pos, but do not redraw
-            // here.
+            // Only scroll actions set flag.
             if (flag && pos != ScrollPos.Value)
             {
                 ScrollPos.Value = pos;

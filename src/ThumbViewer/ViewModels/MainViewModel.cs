@@ -497,6 +497,7 @@ namespace ThumbViewer.ViewModels
 							if (string.IsNullOrEmpty(dst_archive_root) == false)
 							{
 								Warning("zipフォルダ内へのリンク作成は出来ません。");
+								break;
 							}
 							foreach (string path in (e.Data as DataObject)?.GetFileDropList())
 							{

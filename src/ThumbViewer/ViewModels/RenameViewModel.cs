@@ -6,9 +6,8 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 using System.Web;
-using ThumbViewer.Common;
+using Common;
 using ThumbViewer.Models;
-using ThumbViewer.Native;
 using Reactive.Bindings;
 
 

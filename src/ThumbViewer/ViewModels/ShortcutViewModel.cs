@@ -8,9 +8,7 @@ using Reactive.Bindings;
 using System.Reactive.Linq;
 using System;
 using Common;
-using ThumbViewer.CommandControl;
 using System.Windows;
-using ThumbViewer.UserControls;
 using Newtonsoft.Json;
 using System.Windows.Ink;
 

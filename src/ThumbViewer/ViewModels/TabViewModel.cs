@@ -53,6 +53,10 @@ namespace ThumbViewer.ViewModels
 		public static event Action<IItem> NewTabRequest = delegate { };
 
 		public static event Action<IItem, string> RenamedNotify = delegate { };
+		/// <summary>
+		/// Tells every tab of a rename made outside a tab, as a single rename does.
+		/// </summary>
+		public static void NotifyRenamed(IItem item, string dst_path) => RenamedNotify(item, dst_path);
 
 		#endregion
 

@@ -523,9 +523,9 @@ namespace ThumbViewer.ViewModels
 
         public void Save(BinaryWriter writer)
         {
-            if (Root.SubNode?.OfType<VirtualNode>().FirstOrDefault() is not VirtualNode v_node) return;
-            v_node.Save(writer, true);
-            // Terminator that Load treats as the end of the list.
+            if (Root.SubNode?.OfType<VirtualNode>().FirstOrDefault() is VirtualNode v_node) v_node.Save(writer, true);
+            // Terminator that Load treats as the end of the list, written also for a tab with no
+            // virtual folders.
             writer.Write(-1);
         }
         
@@ -892,7 +892,7 @@ namespace ThumbViewer.ViewModels
         /// which is a plain rename. An empty name keeps the current name. It is refused when the
         /// destination already has a virtual child with that name.
         /// </summary>
-        public async ValueTask RenameVirtualNode(IItem? target_item, IItem? dst_item, string dst_name, bool duplicate)
+        public async ValueTask RenameVirtualNode(IItem? target_item, IItem? dst_item, string dst_name, bool duplicate = false)
         {
             var target_node = target_item as VirtualNode;
             if (target_node == null)

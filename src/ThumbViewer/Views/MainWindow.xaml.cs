@@ -19,12 +19,9 @@ using Timer = System.Timers.Timer;
 using DragAction = System.Windows.DragAction;
 using QueryContinueDragEventArgs = System.Windows.QueryContinueDragEventArgs;
 using System.Windows.Media.Animation;
-using ThumbViewer.Models.Apps;
-using Reactive.Bindings.ObjectExtensions;
 using ThumbViewer.ViewModels;
 using System.Timers;
 using System.Windows.Controls.Primitives;
-using ThumbViewer.Models.SerializeClasses;
 
 namespace ThumbViewer.Views
 {

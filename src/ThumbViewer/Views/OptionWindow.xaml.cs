@@ -1,5 +1,4 @@
 using Reactive.Bindings.Extensions;
-using ThumbViewer.Models.Apps;
 using ThumbViewer.ViewModels;
 using System;
 using System.ComponentModel;

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using ThumbViewer.ViewModels;
 using ThumbViewer.Models;
 using System.Reactive.Linq;
-using ThumbViewer.Utilities;
-using ThumbViewer.Controllers;
 
 namespace ThumbViewer.Views
 {

@@ -9,7 +9,7 @@ using System.Timers;
 using Common;
 using ThumbViewer.Models;
 using ThumbViewer.ViewModels;
-using ThumbViewer.ViewModels.Setting;
+using static ThumbViewer.ViewModels.Setting;
 using WPF = System.Windows.Controls;
 
 namespace ThumbViewer.Views

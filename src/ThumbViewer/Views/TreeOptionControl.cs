@@ -1,5 +1,5 @@
 using System.Windows.Controls;
-using ThumbViewer.Common;
+using Common;
 
 namespace ThumbViewer.Views
 {
