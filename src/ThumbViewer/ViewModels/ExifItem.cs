@@ -4,6 +4,12 @@ using Common;
 namespace ThumbViewer.ViewModels
 {
 	/// <summary>
+	/// Turns a tag's data into display text: values holds each element as a number (empty for ASCII,
+	/// the quotient for a RATIONAL), data the bytes as stored. Null means the plain value is shown.
+	/// </summary>
+	internal delegate string ParseFunc(double[] values, byte[] data, bool bigEndian);
+
+	/// <summary>
 	/// Describes one known tag: its numeric ID, its names, and the function that turns its raw data
 	/// into display text.
 	/// </summary>
