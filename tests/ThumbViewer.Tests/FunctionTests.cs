@@ -19,8 +19,8 @@ namespace ThumbViewer.Tests
             Assert.True(Function.DecimalCompare("a2", "a10") < 0);
             Assert.True(Function.DecimalCompare("img10.png", "img9.png") > 0);
             Assert.True(Function.DecimalCompare("a007", "a7") != 0);
-            // Outside numbers: character by character, ignoring case like the plain name sort.
-            Assert.True(Function.DecimalCompare("apple", "Banana") < 0);
+            // Outside numbers: plain ordinal, character by character.
+            Assert.True(Function.DecimalCompare("apple", "Banana") > 0);
             Assert.True(Function.DecimalCompare("ab", "abc") < 0);
             Assert.Equal(0, Function.DecimalCompare("x1y", "x1y"));
         }
