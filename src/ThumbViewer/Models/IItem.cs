@@ -49,11 +49,4 @@ namespace ThumbViewer.Models
 		ImageWidth,
 		ImageHeight,
 	}
-
-	enum ImageFormats
-	{
-		PNG,
-		JPEG,
-		JPEG_XR,
-	}
 }

@@ -397,3 +397,16 @@ namespace ThumbViewer.ViewModels
 		xlsx,
 	}
 }
+
+namespace ThumbViewer
+{
+	/// <summary>
+	/// The encoding of the saved thumbnails; used by the models and the options alike.
+	/// </summary>
+	enum ImageFormats
+	{
+		PNG,
+		JPEG,
+		JPEG_XR,
+	}
+}
