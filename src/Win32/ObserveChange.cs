@@ -21,6 +21,8 @@ namespace Win32
             public FileSystemWatcher Watcher;
             public Timer Timer;
             public Action OnChange;
+            // The callers change lists that WPF shows, so onChange goes back to the thread of Start.
+            public SynchronizationContext Context;
             public int Interval;
             public bool Held = true;
             public bool Changed;
@@ -40,7 +42,7 @@ namespace Win32
         public static void Start(string path, FILE_NOTIFY_CHANGE filter, int interval, bool recursion, Action onChange, ref int key)
         {
             key = -1;
-            var entry = new Entry { OnChange = onChange, Interval = interval * 1000 };
+            var entry = new Entry { OnChange = onChange, Context = SynchronizationContext.Current, Interval = interval * 1000 };
             try
             {
                 // A bare drive ("C:") would mean the current folder of that drive.
@@ -174,7 +176,8 @@ namespace Win32
                 entry.Changed = false;
                 entry.Held = true;
             }
-            entry.OnChange();
+            if (entry.Context != null) entry.Context.Post(_ => entry.OnChange(), null);
+            else entry.OnChange();
         }
     }
 }

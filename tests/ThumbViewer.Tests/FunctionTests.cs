@@ -139,6 +139,9 @@ namespace ThumbViewer.Tests
             // Items on a drive lie under its tree path "C:".
             Assert.Equal("C:", Function.GetDirectoryName(@"C:\a.jpg"));
             Assert.Equal(@"C:\a.zip\img", Function.GetDirectoryName(@"C:\a.zip\img\x.png"));
+            // No focused item: the display window asks for the name of a null path.
+            Assert.Null(Function.GetFileName(null));
+            Assert.Null(Function.GetDirectoryName(null));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using Win32;
@@ -72,6 +73,31 @@ namespace ThumbViewer.Tests
             Touch("b.txt");
             Thread.Sleep(1500);
             Assert.Equal(1, count);
+        }
+
+        // Records what the watch posts, in place of the UI thread's context.
+        private class RecordingContext : SynchronizationContext
+        {
+            public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback d, object state) => Posted.Add(() => d(state));
+        }
+
+        [Fact]
+        public void ChangeIsReportedThroughTheContextOfStart()
+        {
+            var context = new RecordingContext();
+            var saved = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            int key;
+            try { key = StartWatch(); }
+            finally { SynchronizationContext.SetSynchronizationContext(saved); }
+
+            Touch("a.txt");
+            Assert.True(context.Posted.TryTake(out var posted, 5000));
+            Assert.Equal(0, count);
+            posted();
+            Assert.Equal(1, count);
+            ObserveChange.Stop(ref key);
         }
     }
 }

@@ -96,8 +96,13 @@ namespace ThumbViewer.Views
 		{
 			SetSource(Image1, first);
 			SetSource(Image2, second);
-			// The first picture of a spread sits on the side the pages advance from.
-			DockPanel.SetDock(Image1, Setting.DisplayOption.Direction.Value == AdvanceDirection.左に進む ? Dock.Right : Dock.Left);
+			// The first picture sits on the side the spread is read from.
+			DockPanel.SetDock(Image1, Setting.DisplayOption.Spread.Value switch {
+				SpreadDisplay.右から読む => Dock.Right,
+				SpreadDisplay.上から読む => Dock.Top,
+				SpreadDisplay.下から読む => Dock.Bottom,
+				_ => Dock.Left,
+			});
 			if (first == null) return;
 
 			var option = Setting.DisplayOption;
