@@ -36,11 +36,9 @@ namespace ThumbViewer.ViewModels
 		public override bool IsFiltered(ItemModel item)
 		{
 			var attr = item.AttributeString;
-			// This parses as (setting != contains) == false, so it returns false when the setting
-			// equals the flag's presence. The same shape repeats for R and L.
-			if(Hidden.Value.HasValue) { if(Hidden.Value.Value != attr.Contains('H') == false) { return false; } }
-			if(ReadOnly.Value.HasValue) { if(ReadOnly.Value.Value != attr.Contains('R') == false) { return false; } }
-			if(Link.Value.HasValue) { if(Link.Value.Value != attr.Contains('L') == false) { return false; } }
+			if(Hidden.Value.HasValue) { if(Hidden.Value.Value != attr.Contains('H')) { return false; } }
+			if(ReadOnly.Value.HasValue) { if(ReadOnly.Value.Value != attr.Contains('R')) { return false; } }
+			if(Link.Value.HasValue) { if(Link.Value.Value != attr.Contains('L')) { return false; } }
 			return true;
 		}
 	}

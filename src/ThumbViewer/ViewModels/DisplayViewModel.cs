@@ -242,6 +242,7 @@ namespace ThumbViewer.ViewModels
         {
             timer_1.Stop();
             timer_2.Stop();
+            animation = false;
             org_frames_1.Clear();
             org_frames_2.Clear();
             frames_1.Clear();

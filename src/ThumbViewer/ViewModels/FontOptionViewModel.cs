@@ -116,15 +116,11 @@ namespace ThumbViewer.ViewModels
         /// <param name="family_name"></param>
         private void OnJpnUnifyRequest(string family_name)
         {
-            // The name passed in is the display name from FamilyList, which can be a localized
-            // name rather than the family Source.
             var result = MessageBox.Show($"全ての日本語フォントを\"{family_name}\"に設定します。\n続行しますか？", "確認", MessageBoxButton.OKCancel, MessageBoxImage.Question);
             if (result != MessageBoxResult.OK) { return; }
 
             foreach (var item in this.FontOptionMap.Values)
             {
-                // SetJpn matches on Source, so a localized display name finds no match and each
-                // item falls back to the default family index.
                 item.SetJpn(family_name);
             }
         }
@@ -140,8 +136,6 @@ namespace ThumbViewer.ViewModels
 
             foreach (var item in this.FontOptionMap.Values)
             {
-                // Same lookup as the Japanese case: a name that matches no Source falls back to
-                // the default family for every area.
                 item.SetEng(family_name);
             }
         }

@@ -114,12 +114,11 @@ namespace ThumbViewer.ViewModels
                 if (temp == null) return;
                 ret.Add(temp);
             }
+            Preview.Clear();
             // Each column list from Execute is indexed by item position, so it must hold one entry
             // per target item; a shorter list would throw here.
             for (int i = 0; i < target_items.Count(); i++)
             {
-                // Rows are appended to whatever Preview already holds; only OnClosing clears it,
-                // so a second run without closing stacks new rows under the old ones.
                 Preview.Add(new List<string>());
                 for (int j = 0; j < ret.Count; j++)
                 {

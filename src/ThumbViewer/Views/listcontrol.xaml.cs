@@ -79,6 +79,7 @@ namespace ThumbViewer.Views
         /// <param name="e">ドラッグイベント。</param>
         private void OnDrop_Blank(object sender, DragEventArgs e)
         {
+            e.Handled = true;
             // A null target tells the view model that the drop landed outside any item.
             context?.OnDrop(null, e);
         }
@@ -90,6 +91,7 @@ namespace ThumbViewer.Views
         /// <param name="e">ドラッグイベント。</param>
         private void OnDrop_Item(object sender, DragEventArgs e)
         {
+            e.Handled = true;
             context?.OnDrop(sender, e);
         }
 
