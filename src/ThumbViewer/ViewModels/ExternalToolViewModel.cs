@@ -354,12 +354,15 @@ namespace ThumbViewer.ViewModels
 			//同一タイトルが存在する場合は上書き確認
 			//同一タイトルが存在する場合はその位置にInsert
 			//同一タイトルが存在しなければ最後尾に追加
-			var model = ToolList.FirstOrDefault(x => x.Title == Title.Value);
+			// A blank title falls back to the executable name without its extension, and the
+			// duplicate lookup compares against that name.
+			var title = string.IsNullOrWhiteSpace(Title.Value) ? Path.GetFileNameWithoutExtension(ToolPath.Value) : Title.Value;
+			var model = ToolList.FirstOrDefault(x => x.Title == title);
 			var insertIndex = -1;
 			if(model != null)
 			{ 
 				var result = MessageBox.Show(
-					$"タイトル\"{Title.Value}\"はすでに登録されています。\n\n上書きしますか？",
+					$"タイトル\"{title}\"はすでに登録されています。\n\n上書きしますか？",
 					"確認",
 					MessageBoxButton.YesNo,
 					MessageBoxImage.Question);
@@ -371,14 +374,15 @@ namespace ThumbViewer.ViewModels
 				// original position.
 				insertIndex = model.No.Value;
 				ToolList.Remove(model);
+				// The removed model may be shared with the startup or default list, so the
+				// replacement is a new model and Restore/Reset bring back the old values.
+				model = new ExternalToolModel();
 			}
 			else
 			{
 				model = new ExternalToolModel();
 			}
-			// A blank title falls back to the executable name without its extension. The duplicate
-			// lookup above still compared against the blank title as typed.
-			model.Title = string.IsNullOrWhiteSpace(Title.Value) ? Path.GetFileNameWithoutExtension(ToolPath.Value) : Title.Value;
+			model.Title = title;
 			// This value is temporary and is renumbered by SetNo once the model has been placed.
 			model.No.Value = ToolList.Count;
 			model.Path = ToolPath.Value;
@@ -775,49 +779,51 @@ namespace ThumbViewer.ViewModels
 				// substituted text. Each item gets a trailing space, so ["a b", "c"] gives "\"a
 				// b\" \"c\" ".
 				items.Aggregate(buff, (s, x) => s.Append("\"" + x + "\" "));
-				output = PathRegex_Q.Replace(output, buff.ToString());
+				// An evaluator inserts the text as it is, so a '$' in a path is not read as a
+				// substitution.
+				output = PathRegex_Q.Replace(output, _ => buff.ToString());
 			}
 			if(PathRegex.IsMatch(input))
 			{
 				buff.Clear();
 				items.Aggregate(buff, (s, x) => s.Append(x + " "));
-				output = PathRegex.Replace(output, buff.ToString());
+				output = PathRegex.Replace(output, _ => buff.ToString());
 			}
 			if(NameRegex_Q.IsMatch(input))
 			{
 				buff.Clear();
 				items.Aggregate(buff, (s, x) => s.Append("\"" + Function.GetFileName(x) + "\" "));
-				output = NameRegex_Q.Replace(output, buff.ToString());
+				output = NameRegex_Q.Replace(output, _ => buff.ToString());
 			}
 			if(NameRegex.IsMatch(input))
 			{
 				buff.Clear();
 				items.Aggregate(buff, (s, x) => s.Append(Function.GetFileName(x) + " "));
-				output = NameRegex.Replace(output, buff.ToString());
+				output = NameRegex.Replace(output, _ => buff.ToString());
 			}
 			if(FolderPathRegex_Q.IsMatch(input))
 			{
 				buff.Clear();
 				items.Aggregate(buff, (s, x) => s.Append("\"" + Path.GetDirectoryName(x) + "\" "));
-				output = FolderPathRegex_Q.Replace(output, buff.ToString());
+				output = FolderPathRegex_Q.Replace(output, _ => buff.ToString());
 			}
 			if(FolderPathRegex.IsMatch(input))
 			{
 				buff.Clear();
 				items.Aggregate(buff, (s, x) => s.Append(Path.GetDirectoryName(x) + " "));
-				output = FolderPathRegex.Replace(output, buff.ToString());
+				output = FolderPathRegex.Replace(output, _ => buff.ToString());
 			}
 			if(FolderNameRegex_Q.IsMatch(input))
 			{
 				buff.Clear();
 				items.Aggregate(buff, (s, x) => s.Append("\"" + Function.GetFileName(Path.GetDirectoryName(x)) + "\" "));
-				output = FolderNameRegex_Q.Replace(output, buff.ToString());
+				output = FolderNameRegex_Q.Replace(output, _ => buff.ToString());
 			}
 			if(FolderNameRegex.IsMatch(input))
 			{
 				buff.Clear();
 				items.Aggregate(buff, (s, x) => s.Append(Function.GetFileName(Path.GetDirectoryName(x)) + " "));
-				output = FolderNameRegex.Replace(output, buff.ToString());
+				output = FolderNameRegex.Replace(output, _ => buff.ToString());
 			}
 
 			return output;

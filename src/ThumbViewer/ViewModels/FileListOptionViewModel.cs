@@ -330,17 +330,17 @@ namespace ThumbViewer.ViewModels
         }
 
         /// <summary>
-        /// Applies the preset computed by OnResolutionChanged directly, without touching the
-        /// working values.
+        /// Applies the preset computed by OnResolutionChanged through the working values, so a
+        /// later size change or apply starts from the preset.
         /// </summary>
         private void ApplyPreSet()
         {
-            ThumbColumns.Value = PreSetThumbColumns.Value;
-            ThumbRows.Value = PreSetThumbRows.Value;
-            ThumbWidth_Inner.Value = PreSetThumbWidth.Value;
-            ThumbHeight_Inner.Value = PreSetThumbHeight.Value;
-            ListNumber.Value = PreSetListNumber.Value;
-            ThumbSettingChanged(null, null);
+            TempThumbColumns.Value = PreSetThumbColumns.Value;
+            TempThumbRows.Value = PreSetThumbRows.Value;
+            TempThumbWidth.Value = PreSetThumbWidth.Value;
+            TempThumbHeight.Value = PreSetThumbHeight.Value;
+            TempListNumber.Value = PreSetListNumber.Value;
+            ApplyThumbParam();
         }
 
         private void BackImageRef()

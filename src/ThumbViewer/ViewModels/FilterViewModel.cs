@@ -237,12 +237,17 @@ namespace ThumbViewer.ViewModels
             var (filters, item_kind, coupling) = SelectedMemory.Value.Item2;
             ItemKind.Value = item_kind;
             CouplingMode.Value = coupling;
-            // Recalled filters replace the list without changing IsApplied, so an applied state
-            // stays on with the new filters.
+            // Recalled filters replace the list. An applied state is applied again to the new
+            // filters, and stays off if one of them is rejected.
             FilterList.Clear();
             foreach (var (kind, data) in filters)
             {
                 DeserializeFilter(kind, data);
+            }
+            if (IsApplied.Value)
+            {
+                Detach();
+                Apply();
             }
         }
         private void Detach()

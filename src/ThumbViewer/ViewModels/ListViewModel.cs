@@ -289,8 +289,9 @@ namespace ThumbViewer.ViewModels
 
                 case FileClickAction.範囲選択:
                     // Selects from the focused item (or the first item) to the clicked item. A
-                    // click on the empty area selects to the last item.
-                    SelectRange(FocusItem1?.Index ?? 0, region != 0 ? item.Index : list_model.Count() - 1);
+                    // click on the empty area selects to the last item, if there is one.
+                    if (region != 0 || list_model.Any())
+                        SelectRange(FocusItem1?.Index ?? 0, region != 0 ? item.Index : list_model.Count() - 1);
                     break;
 
                 case FileClickAction.選択反転:
@@ -791,7 +792,7 @@ namespace ThumbViewer.ViewModels
                     if (items.Any())
                     {
                         var sb = items.Aggregate(new StringBuilder(), (s, x) => s.AppendLine($"\"{x.FullPath}\""));
-                        sb.Length--;
+                        sb.Length -= Environment.NewLine.Length;
                         Clipboard.SetText(sb.ToString());
                     }
                     else

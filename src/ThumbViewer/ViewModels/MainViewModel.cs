@@ -571,8 +571,11 @@ namespace ThumbViewer.ViewModels
 								if (is_self_drag && is_drag_from_compress)
 								{
 									//自己参照の場合はエントリそのもの
+									// Within one archive the entries are read from the archive
+									// opened for update, because a second open of the file fails,
+									// and a folder's entries are listed before any is added.
 									using (var dstArchive = ZipFile.Open(dst_archive_root, ZipArchiveMode.Update))
-									using (var srcArchive = ZipFile.Open(src_archive_root, ZipArchiveMode.Read))
+									using (var srcArchive = (src_archive_root == dst_archive_root) ? dstArchive : ZipFile.Open(src_archive_root, ZipArchiveMode.Read))
 									{
 										foreach (var src_item in src_item_array)
 										{
@@ -596,7 +599,7 @@ namespace ThumbViewer.ViewModels
 											{
 												//一致しない場合はフォルダとして中身を列挙していく
 												entry_name = entry_name + '/';
-												foreach (var src_sub_entry in srcArchive.Entries.Where(x => x.FullName.StartsWith(entry_name) && (x.FullName.Last() != '/')))
+												foreach (var src_sub_entry in srcArchive.Entries.Where(x => x.FullName.StartsWith(entry_name) && (x.FullName.Last() != '/')).ToArray())
 												{
 													using (var stream = src_sub_entry.Open())
 													{

@@ -73,8 +73,9 @@ namespace ThumbViewer.ViewModels
 			// The replaced entry moves to the end of the list rather than keeping its old
 			// position.
 			this.MemoryList.Add( Tuple.Create( this.MemoryName.Value, ob ) );
-			// The current selection is kept. Only an empty selection is moved to the new entry.
-			if( this.SelectedMemory.Value == null )
+			// The current selection is kept. Only an empty selection, or one on the replaced
+			// entry, is moved to the new entry.
+			if( this.SelectedMemory.Value == null || this.SelectedMemory.Value == tpl )
 			{
 				this.SelectedMemory.Value = this.MemoryList.Last();
 			}
