@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
-using System.Web;
 using Common;
 using ThumbViewer.Models;
 using Reactive.Bindings;
@@ -155,7 +154,7 @@ namespace ThumbViewer.ViewModels
 
 		private void CorrectEncode()
 		{
-			NextName.Value = HttpUtility.UrlDecode(this.CurName.Value);
+			NextName.Value = Uri.UnescapeDataString(this.CurName.Value);
 		}
 
 		public static string CorrectEvaluator(Match match)

@@ -210,8 +210,8 @@ namespace ThumbViewer.ViewModels
 			UpCommand = Index.Select(x => 1 <= x).ToReactiveCommand();
 			UpCommand.Subscribe(() => ShortcutList.Move(Index.Value, Index.Value - 1));
 			// Also depends on the list count, since removing or adding entries changes whether the
-			// selection is last.
-			DownCommand = Index.CombineLatest(ShortcutList.ToCollectionChanged(), (i, _) => 0 <= i && i < ShortcutList.Count - 1).ToReactiveCommand();
+			// selection is last. Disabled until the first list change, since nothing is selected yet.
+			DownCommand = Index.CombineLatest(ShortcutList.ToCollectionChanged(), (i, _) => 0 <= i && i < ShortcutList.Count - 1).ToReactiveCommand(false);
 			DownCommand.Subscribe(() => ShortcutList.Move(Index.Value, Index.Value + 1));
 
 			Default = def;

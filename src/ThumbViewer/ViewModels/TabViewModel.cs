@@ -366,7 +366,7 @@ namespace ThumbViewer.ViewModels
 			case OperateKind.外部ツール:	Files.ExecuteExternalTool(-1); break;
 			}
 		}
-		void ExecuteRename(FileOperateViewModel operate) {
+		async void ExecuteRename(FileOperateViewModel operate) {
 			var new_name = string.Empty;
 			var item = operate.Rename.Target;
 			if(item == null) { return; }
@@ -400,9 +400,9 @@ namespace ThumbViewer.ViewModels
 				//--------------------
 				//----- 仮想ノードのリネーム
 				} else {
-					// Not awaited; the list refresh may run before the virtual rename completes.
-					var _ = Folders.RenameVirtualNode(item, null, new_name);
-					var __ = ExecuteKeyAction(FileKeyAction.ファイルリスト更新);
+					// The list is refreshed only after the virtual rename completes.
+					await Folders.RenameVirtualNode(item, null, new_name);
+					await ExecuteKeyAction(FileKeyAction.ファイルリスト更新);
 				}
 
 			} catch (Exception e) {

@@ -309,7 +309,7 @@ namespace ThumbViewer.ViewModels
             }
             catch (Exception ex)
             {
-                Function.Warning(string.Format("{0}の抽出パターンの正規表現が不正です。\n{1}", Header, ex.Message));
+                Function.Warning(string.Format("{0}の抽出パターンの正規表現が不正です。\n{1}", Header.Value, ex.Message));
                 // A bad pattern stops the whole output before any line is made, and the histories
                 // stay unchanged.
                 return null;
@@ -455,7 +455,7 @@ namespace ThumbViewer.ViewModels
             }
             catch (Exception ex)
             {
-                Function.DisplayException(string.Format("テーブル出力中に{0}でエラーが発生しました。", Header), ex);
+                Function.DisplayException(string.Format("テーブル出力中に{0}でエラーが発生しました。", Header.Value), ex);
                 // Any failure while building lines returns null instead of a partial list, and the
                 // histories are not updated.
                 return null;

@@ -102,7 +102,7 @@ namespace ThumbViewer.ViewModels
             var first = Columns.FirstOrDefault(x => !string.IsNullOrEmpty(x.ExtractErrorMessage.Value));
             if (first != null)
             {
-                Function.Warning($"{first.Header}にエラーがあります。");
+                Function.Warning($"{first.Header.Value}にエラーがあります。");
                 return;
             }
 
@@ -125,9 +125,8 @@ namespace ThumbViewer.ViewModels
                     Preview.Last().Add(ret[j][i]);
                 }
             }
-            // Preview.First() throws when there are no target items, because no row was added
-            // above.
-            ColumnChanged(Preview.First().Count);
+            // Every row holds one cell per column, so the column count is known even with no rows.
+            ColumnChanged(ret.Count);
             ConfirmShow.Value = true;
         }
 
@@ -193,10 +192,10 @@ namespace ThumbViewer.ViewModels
             // "list(1).txt".
             for (int i = 0; ; i++)
             {
-                // ChangeExtension accepts an extension with or without its leading dot, so "txt"
-                // and ".txt" from FileName give the same path.
-                if (i == 0) path = Path.ChangeExtension(Path.Combine(folder_path, name), extension);
-                else path = Path.ChangeExtension(Path.Combine(folder_path, $"{name}({i})"), extension);
+                // The extension is appended, not swapped, so a dotted name such as "v1.2" keeps its
+                // tail; "txt" and ".txt" from FileName give the same path.
+                if (i == 0) path = Path.Combine(folder_path, $"{name}.{extension.TrimStart('.')}");
+                else path = Path.Combine(folder_path, $"{name}({i}).{extension.TrimStart('.')}");
                 if (!File.Exists(path) && !Directory.Exists(path)) break;
             }
             switch (Format.Value)

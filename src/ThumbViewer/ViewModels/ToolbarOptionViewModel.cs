@@ -148,8 +148,8 @@ namespace ThumbViewer.ViewModels
 
 			// ボタン追加
 			this.AddButtonCommand = new ReactiveCommand();
-			// Adding is always enabled; AddButton itself rejects headers and names that do not
-			// parse.
+			// Adding is always enabled; AddButton itself ignores no selection, headers and names
+			// that do not parse.
 			this.AddButtonCommand.Subscribe(this.AddButton);
 
 			// 区切りの追加
@@ -223,9 +223,8 @@ namespace ThumbViewer.ViewModels
 		/// </summary>
 		private void AddButton()
 		{
-			// Indexing throws if ButtonSelName is null or empty, so a list entry must be selected
-			// first.
-			var prefix = this.ButtonSelName[0];
+			// With no list entry selected there is no prefix, and the request is ignored.
+			var prefix = this.ButtonSelName?.FirstOrDefault();
 			if (prefix != '　')
 			{
 				// 見出しは無視
@@ -253,8 +252,8 @@ namespace ThumbViewer.ViewModels
 		/// </summary>
 		private void AddMenuItem()
 		{
-			// Indexing throws if MenuSelName is null or empty.
-			var prefix = this.MenuSelName[0];
+			// With no list entry selected there is no prefix, and the request is ignored.
+			var prefix = this.MenuSelName?.FirstOrDefault();
 			if (prefix != '　')
 			{
 				// 見出しは無視

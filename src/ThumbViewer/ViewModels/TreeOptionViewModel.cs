@@ -100,7 +100,7 @@ namespace ThumbViewer.ViewModels
             CandidateList.Add(new SpecialFolder("マイミュージック", Win32.Guids.FOLDERID_Music, Win32.CSIDL.MYMUSIC));
             CandidateList.Add(new SpecialFolder("マイビデオ", Win32.Guids.FOLDERID_Videos, Win32.CSIDL.MYVIDEO));
             CandidateList.Add(new SpecialFolder("お気に入り", Win32.Guids.FOLDERID_Favorites, Win32.CSIDL.FAVORITES));
-            CandidateList.Add(new SpecialFolder("ダウンロード", Win32.Guids.FOLDERID_Downloads, Win32.CSIDL.WINDOWS));
+            CandidateList.Add(new SpecialFolder("ダウンロード", Win32.Guids.FOLDERID_Downloads, Win32.CSIDL.UNAVAILABLE));
             CandidateList.Add(new SpecialFolder("最近使った項目", Win32.Guids.FOLDERID_Recent, Win32.CSIDL.RECENT));
             CandidateList.Add(new SpecialFolder("Windows", Win32.Guids.FOLDERID_Windows, Win32.CSIDL.WINDOWS));
             CandidateList.Add(new SpecialFolder("System", Win32.Guids.FOLDERID_System, Win32.CSIDL.SYSTEM));
@@ -108,7 +108,7 @@ namespace ThumbViewer.ViewModels
             CandidateList.Add(new SpecialFolder("フォント", Win32.Guids.FOLDERID_Fonts, Win32.CSIDL.FONTS));
             CandidateList.Add(new SpecialFolder("プログラムファイル", Win32.Guids.FOLDERID_ProgramFiles, Win32.CSIDL.PROGRAM_FILES));
             if (Environment.Is64BitOperatingSystem == true) CandidateList.Add(new SpecialFolder("プログラムファイル(x86)", Win32.Guids.FOLDERID_ProgramFilesX86, Win32.CSIDL.PROGRAM_FILESX86));
-            CandidateList.Add(new SpecialFolder("プログラムデータ", Win32.Guids.FOLDERID_ProgramData, Win32.CSIDL.PROGRAM_FILES));
+            CandidateList.Add(new SpecialFolder("プログラムデータ", Win32.Guids.FOLDERID_ProgramData, Win32.CSIDL.UNAVAILABLE));
             CandidateList.Add(new SpecialFolder("OneDrive", Win32.Guids.FOLDERID_SkyDrive, Win32.CSIDL.UNAVAILABLE));
             CandidateList.Add(new SpecialFolder("仮想フォルダ", Win32.Guids.FOLDERID_VirtualFolder, Win32.CSIDL.FAVORITES));
         }
@@ -193,10 +193,11 @@ namespace ThumbViewer.ViewModels
             this.UpCommand.Subscribe(() => this.FolderList.Move(this.Index.Value, this.Index.Value - 1));
 
             // Down also watches collection changes, because the last valid index moves when the
-            // list grows or shrinks. With 3 items, only indexes 0 and 1 can move down.
+            // list grows or shrinks. With 3 items, only indexes 0 and 1 can move down. It starts
+            // disabled, since nothing is selected before the first list change.
             this.DownCommand = this.Index.CombineLatest(this.FolderList.ToCollectionChanged()
                 , (i, _) => (0 <= i && i < this.FolderList.Count - 1))
-                .ToReactiveCommand();
+                .ToReactiveCommand(false);
             this.DownCommand.Subscribe(() => this.FolderList.Move(this.Index.Value, this.Index.Value + 1));
 
             this.BackImageRefCommand = new ReactiveCommand();

@@ -576,7 +576,7 @@ namespace ThumbViewer.ViewModels
                 Function.Information("zipファイル内は同時表示できません。");
                 return false;
             }
-            if (RepresentNode.Kind != node.Kind)
+            if ((RepresentNode.Kind == NodeKinds.Virtual) != (node.Kind == NodeKinds.Virtual))
             {
                 Function.Information("実フォルダーと仮想フォルダーは同時表示できません。");
                 return false;
@@ -783,8 +783,10 @@ namespace ThumbViewer.ViewModels
         {
             var column = e.Column.DisplayIndex;
             // Only columns that map to a TreeSortBy value sort. Clicking cycles through Ascending
-            // and Descending, and a column with no direction starts at Ascending.
+            // and Descending, and a column with no direction starts at Ascending. The other
+            // columns lose their direction.
             if (!Enum.IsDefined(typeof(TreeSortBy), column)) return;
+            foreach (var other in SortDirection.Where((_, i) => i != column)) other.Value = null;
 
             switch (SortDirection[column].Value)
             {
@@ -1011,6 +1013,7 @@ namespace ThumbViewer.ViewModels
                 option.AddSpecislRequest -= AddSpecialFolder;
                 option.RemoveSpecislRequest -= RemoveSpecialFolder;
                 option.UpdateDriveRequest -= OnDriveChanged;
+                Setting.MainOption.SortNameByValue.PropertyChanged -= OnSortByValueChanged;
                 guard_timer.Dispose();
                 foreach (var n in NodeList)
                     n.Dispose();
