@@ -123,8 +123,11 @@ namespace ThumbViewer.Views
 		void OnClosing(object sender, EventArgs e)
 		{
 			ViewModel.Dispose();
+			// The rect is kept in whole device pixels, as VirtualMaximize saves it and SetWindowPos
+			// reads it.
+			var dpi = Setting.Dpi.Value;
 			if (WindowStyle != WindowStyle.None)
-				Setting.User.WindowRect = new Rect(Left, Top, Width, Height);
+				Setting.User.WindowRect = new Rect(Math.Round(Left * dpi), Math.Round(Top * dpi), Math.Round(Width * dpi), Math.Round(Height * dpi));
 			Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaySettingChanged;
 		}
 
@@ -276,8 +279,8 @@ namespace ThumbViewer.Views
 
 		void OnShortcutTimer(object sender, ElapsedEventArgs e)
 		{
-			lead_temp = Key.None;
 			Application.Current.Dispatcher.Invoke(() => {
+				lead_temp = Key.None;
 				(DataContext as MainViewModel).SetShortcutState(string.Empty);
 			});
 		}

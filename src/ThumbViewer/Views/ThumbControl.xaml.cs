@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
@@ -27,8 +28,9 @@ namespace ThumbViewer.Views
 
 
             // Apply the margin once now, since the handler below only runs when the scale changes.
+            // The handler is held weakly, so the shared setting does not keep the control alive.
             OnDpiChanged(this, EventArgs.Empty);
-            Setting.Dpi.PropertyChanged += OnDpiChanged;
+            PropertyChangedEventManager.AddHandler(Setting.Dpi, OnDpiChanged, string.Empty);
         }
 
         void OnDpiChanged(object sender, EventArgs e)

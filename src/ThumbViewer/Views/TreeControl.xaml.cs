@@ -32,6 +32,8 @@ namespace ThumbViewer.Views
 
 		private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
+			if (context != null)
+				context.EnsureVisible -= OnEnsureVisible;
 			context = DataContext as TreeViewModel;
 			if (context != null)
 				context.EnsureVisible += OnEnsureVisible;
@@ -229,9 +231,10 @@ namespace ThumbViewer.Views
 			if (expand_target == null)
 				return;
 
+			// The target is read again on the UI thread, where a leave or drop may have cleared it.
 			Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 			{
-				context?.OnExpandTimer(expand_target.DataContext);
+				context?.OnExpandTimer(expand_target?.DataContext);
 			}));
 		}
 
