@@ -74,22 +74,16 @@ namespace Apng
 					// 1フレーム描画
 					using (DrawingContext dc = dv.RenderOpen())
 					{
+						// Regions cleared to transparent black are left out when the previous
+						// canvas is drawn.
+						Geometry	clear	= Geometry.Empty;
 						if (1 <= i)
 						{
-							// 歪み対策(最初に書くとアンチエイリアスが残る?)
-							if (prev != null)
-							{
-								rect.X		= rect.Y	= 0;
-								rect.Width	= prev.PixelWidth;
-								rect.Height	= prev.PixelHeight;
-								dc.DrawImage(prev, rect);
-							}
-
 							// Dispose-to-background clears the previous frame's region before this
 							// frame is drawn.
 							if (fctl_list[i - 1].dispose_op == DisposeOp.Back)
 							{
-								dc.DrawRectangle(Brushes.Black, null, fctl_list[i - 1].rc);
+								clear	= Geometry.Combine(clear, new RectangleGeometry(fctl_list[i - 1].rc), GeometryCombineMode.Union, null);
 							}
 						}
 
@@ -97,8 +91,18 @@ namespace Apng
 						// instead of compositing over it.
 						if ((byte)fctl_list[i].blend_op == 0)
 						{
-							// 歪み対策(最初に書くとアンチエイリアスが残る?)
-							dc.DrawRectangle(Brushes.Black, null, fctl_list[i].rc);
+							clear	= Geometry.Combine(clear, new RectangleGeometry(fctl_list[i].rc), GeometryCombineMode.Union, null);
+						}
+
+						// 歪み対策(最初に書くとアンチエイリアスが残る?)
+						if (prev != null)
+						{
+							rect.X		= rect.Y	= 0;
+							rect.Width	= prev.PixelWidth;
+							rect.Height	= prev.PixelHeight;
+							dc.PushClip(Geometry.Combine(new RectangleGeometry(rect), clear, GeometryCombineMode.Exclude, null));
+							dc.DrawImage(prev, rect);
+							dc.Pop();
 						}
 						
 						dc.DrawImage(raw_frames[i], fctl_list[i].rc);
@@ -156,7 +160,9 @@ namespace Apng
 			}
 			finally
 			{
-				// Resets the shared state so the next Open starts empty.
+				// The reader and decoder may still run after an exception, so both are waited for
+				// before the shared state is reset for the next Open.
+				Task.WaitAll(t1, t2);
 				ihdr	= null;
 				idat_list.Clear();
 				fdat_list.Clear();

@@ -150,6 +150,10 @@ namespace Common {
 					if(ee.Key == Key.OemPlus) {
 						return ;
 					}
+					// The padding '=' is Shift with OemMinus on a JIS keyboard.
+					if(ee.Key == Key.OemMinus) {
+						return ;
+					}
 				} else {
 					// ------ true ------ //
 					if(Key.D0 <= ee.Key && ee.Key <= Key.D9) {

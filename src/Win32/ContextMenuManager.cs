@@ -143,13 +143,13 @@ namespace Win32
             PIDLIST_ABSOLUTE[] pidlList = null;
             IShellItemArray items = null;
             IContextMenu context_menu = null;
+            CMINVOKECOMMANDINFOEX info = new CMINVOKECOMMANDINFOEX();
             try
             {
                 pidlList = item_list.Select(x => Win32API.SHGetIDListFromObject(x)).ToArray();
                 items = Win32API.SHCreateShellItemArrayFromIDLists(pidlList.Length, pidlList);
                 context_menu = items.BindToHandler(IntPtr.Zero, ref Guids.BHID_SFUIObject, ref Guids.IID_IContextMenu) as IContextMenu;
 
-                CMINVOKECOMMANDINFOEX info = new CMINVOKECOMMANDINFOEX();
                 info.cbSize = Marshal.SizeOf(typeof(CMINVOKECOMMANDINFOEX));
                 info.fMask = CMIC.UNICODE;
                 info.nShow = SW.SHOWNORMAL;
@@ -173,6 +173,9 @@ namespace Win32
                 }
                 Function.SafeRelease(ref items);
                 Function.SafeRelease(ref context_menu);
+                // Both verb copies are freed too; a pointer never set is zero, which is ignored.
+                Marshal.FreeHGlobal(info.lpVerb);
+                Marshal.FreeHGlobal(info.lpVerbW);
             }
         }
 
