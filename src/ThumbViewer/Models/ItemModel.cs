@@ -368,22 +368,23 @@ namespace ThumbViewer.Models
 				is_shortcut = true;
 				if (String.Compare(Ext, ".lnk", true) == 0)
 				{
+					object link = null;
 					try
 					{
-						object link = Function.CreateShortcut(FullPath);
+						link = Function.CreateShortcut(FullPath);
 						dynamic sc = link;
 						if (!string.IsNullOrEmpty(sc.TargetPath))
 						{
 							IsShortcut = true;
 							ShortcutTarget = sc.TargetPath;
 						}
-						// The COM shortcut object is released here; if reading TargetPath throws,
-						// the release is skipped.
-						Function.SafeRelease(ref link);
 					}
 					catch
 					{
 					}
+					// The COM shortcut object is released after the catch, so it is released
+					// even when reading TargetPath throws.
+					Function.SafeRelease(ref link);
 				}
 			}
 			// Index is a 3-bit mask into Attributes: hidden 4, read-only 2, link 1. A hidden

@@ -106,7 +106,10 @@ namespace ThumbViewer.Models
 			}
 			else
 			{
-				StartThumbThread();
+				// A running worker is stopped first, and both steps run under the lock like every
+				// other start, so only one worker walks the lists at a time.
+				await Exclusive(true);
+				await Exclusive(false);
 			}
 		}
 
@@ -121,16 +124,20 @@ namespace ThumbViewer.Models
 			await Exclusive(false);
 		}
 
-		private void OnShowHiddenChanged(object sender, EventArgs e)
+		private async void OnShowHiddenChanged(object sender, EventArgs e)
 		{
+			await Exclusive(true);
 			SetFilter();
+			await Exclusive(false);
 		}
-		private void OnUseBinaryPrefixChanged(object sender, EventArgs e)
+		private async void OnUseBinaryPrefixChanged(object sender, EventArgs e)
 		{
+			await Exclusive(true);
 			foreach(var x in full_list.Values)
 			{
 				x.UpdateSizeString();
 			}
+			await Exclusive(false);
 			ItemListChanged(true);
 		}
 
@@ -397,8 +404,9 @@ namespace ThumbViewer.Models
 				process.WaitForExit();
 				process.Dispose();
 			}
-			catch
+			catch(Exception ex)
 			{
+				Function.Error("リンク作成中にエラーが発生しました。\n\n" + ex.Message);
 			}
 
 			// The temporary batch file is removed even when writing or running it failed.
@@ -1059,10 +1067,14 @@ namespace ThumbViewer.Models
 					ObserveChange.Stop(ref key);
 					observe_key[i] = key;
 				}
-				// Disposal cannot await, so the thumbnail stop and the auto-save are started
-				// without waiting for them.
-				var _ = StopThumbThread();
-				_ = SaveThumbnail(true);
+				// Disposal cannot await, so the thumbnail stop and the auto-save run on a pool
+				// thread and are waited for there; the items and the thumbnail store are disposed
+				// only after both have ended.
+				Task.Run(async () =>
+				{
+					await StopThumbThread();
+					await SaveThumbnail(true);
+				}).Wait();
 				foreach(var x in full_list.Values)
 				{
 					x.Dispose();

@@ -200,39 +200,45 @@ namespace ThumbViewer.Models
 			if (!Setting.MainOption.ShowHidden.Value) mask |= Win32.SFGAOF.HIDDEN;
 			Win32.SEM save_err = Win32.Win32API.SetErrorMode(Win32.SEM.FAILCRITICALERRORS);
 			var bhid = Win32.Guids.BHID_StorageEnum;
-			Win32.IEnumShellItems enum_items = Shell.BindToHandler(IntPtr.Zero, ref bhid, ref Win32.Guids.IID_IEnumShellItems) as Win32.IEnumShellItems;
-			Parallel.For(0, Math.Min(Setting.MainOption.MaxThreadNum.Value, Environment.ProcessorCount), (id) => {
-				while (true) {
-					Win32.IShellItem2 child;
-					lock (enum_items) {
-						if (enum_items.Next(1, out child, ref acquired) != (int)Win32.HResult.S_OK) break;
-					}
-					if (child.GetAttributes(mask) != Win32.SFGAOF.FOLDER) {
-						Common.Function.SafeRelease(ref child);
-						continue;
-					}
-					try {
-						var node = new RealNode(this, child);
-						lock (this) {
-							// The set is created lazily, so SubNode stays null when no folder is
-							// found, and SetState depends on that.
-							if (SubNode == null) SubNode = new SortedSet<TreeNodeModel>(compare);
-							SubNode.Add(node);
+			Win32.IEnumShellItems enum_items = null;
+			// The error mode is restored and the enumerator released even when the folder cannot
+			// be enumerated, for example when access is denied.
+			try {
+				enum_items = Shell.BindToHandler(IntPtr.Zero, ref bhid, ref Win32.Guids.IID_IEnumShellItems) as Win32.IEnumShellItems;
+				Parallel.For(0, Math.Min(Setting.MainOption.MaxThreadNum.Value, Environment.ProcessorCount), (id) => {
+					while (true) {
+						Win32.IShellItem2 child;
+						lock (enum_items) {
+							if (enum_items.Next(1, out child, ref acquired) != (int)Win32.HResult.S_OK) break;
 						}
-					} catch (Exception) {
-						Common.Function.SafeRelease(ref child);
+						if (child.GetAttributes(mask) != Win32.SFGAOF.FOLDER) {
+							Common.Function.SafeRelease(ref child);
+							continue;
+						}
+						try {
+							var node = new RealNode(this, child);
+							lock (this) {
+								// The set is created lazily, so SubNode stays null when no folder is
+								// found, and SetState depends on that.
+								if (SubNode == null) SubNode = new SortedSet<TreeNodeModel>(compare);
+								SubNode.Add(node);
+							}
+						} catch (Exception) {
+							Common.Function.SafeRelease(ref child);
+						}
 					}
-				}
-			});
-			Win32.Win32API.SetErrorMode(save_err);
-			Common.Function.SafeRelease(ref enum_items);
+				});
+			} finally {
+				Win32.Win32API.SetErrorMode(save_err);
+				Common.Function.SafeRelease(ref enum_items);
+			}
 		}
 
 		// ノードの展開と畳み込み
 		public async override ValueTask<bool> SetState(ExpandState how)
 		{
 			var ret = false;
-			// Matches the DecrementDisable at the end; an exception in between skips it.
+			// Matches the DecrementDisable at the end.
 			Setting.IncrementDisable();
 			Win32.ObserveChange.Stop(ref observe_key);
 			if (how == ExpandState.Expanded)
@@ -240,7 +246,12 @@ namespace ThumbViewer.Models
 				// Watching starts before the scan so changes made during it are caught; if the
 				// scan finds nothing, the watch is stopped again.
 				StartObserve(Win32.FILE_NOTIFY_CHANGE.FILE_NAME | Win32.FILE_NOTIFY_CHANGE.DIR_NAME | Win32.FILE_NOTIFY_CHANGE.LAST_WRITE, 2, false, null, ref observe_key);
-				await Task.Run(SearchSubDirectory);
+				// A folder that cannot be enumerated, for example when access is denied, is handled
+				// like one without subfolders: it becomes a leaf and the watch stops. The callers
+				// check the state afterwards.
+				try {
+					await Task.Run(SearchSubDirectory);
+				} catch { /*継続*/ }
 				if (SubNode == null)
 				{
 					State.Value = ExpandState.Leaf;
@@ -298,15 +309,18 @@ namespace ThumbViewer.Models
 				return;
 			}
 			var tempold = ExpandState.Leaf;
+			// Declared here so the finally below restores and releases them after an error too.
+			Win32.SEM? save_err = null;
+			Win32.IEnumShellItems enum_items = null;
+			Win32.IShellItem2 child = null;
 			try {
 				if (IsCompress) {
 					if (Common.ArchiveLib.HasSubFolder(ArchiveRoot, FullPath)) tempold = ExpandState.Collapsed;
 				} else {
-					Win32.SEM save_err = Win32.Win32API.SetErrorMode(Win32.SEM.FAILCRITICALERRORS);
+					save_err = Win32.Win32API.SetErrorMode(Win32.SEM.FAILCRITICALERRORS);
 					var bhid = Win32.Guids.BHID_StorageEnum;
-					Win32.IEnumShellItems enum_items = Shell.BindToHandler(IntPtr.Zero, ref bhid, ref Win32.Guids.IID_IEnumShellItems) as Win32.IEnumShellItems;
+					enum_items = Shell.BindToHandler(IntPtr.Zero, ref bhid, ref Win32.Guids.IID_IEnumShellItems) as Win32.IEnumShellItems;
 					uint acquired = 0;
-					Win32.IShellItem2 child;
 					// CANMONIKER is requested so archives can be told apart from plain folders.
 					const Win32.SFGAOF mask = Win32.SFGAOF.FOLDER | Win32.SFGAOF.STREAM | Win32.SFGAOF.HIDDEN | Win32.SFGAOF.CANMONIKER;
 					var no_hidden_mask = mask & ~Win32.SFGAOF.HIDDEN;
@@ -342,12 +356,13 @@ namespace ThumbViewer.Models
 						Common.Function.SafeRelease(ref child);
 						tempold = ExpandState.Collapsed;
 					}
-					Win32.Win32API.SetErrorMode(save_err);
-					Common.Function.SafeRelease(ref enum_items);
 				}
 			}
 			catch { /*継続*/ }
 			finally {
+				if (save_err != null) Win32.Win32API.SetErrorMode(save_err.Value);
+				Common.Function.SafeRelease(ref child);
+				Common.Function.SafeRelease(ref enum_items);
 				// Runs even after an error, so a failed probe leaves the node a leaf.
 				State.Value = tempold;
 			}

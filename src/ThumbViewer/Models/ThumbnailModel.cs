@@ -69,6 +69,9 @@ namespace ThumbViewer.Models
             while (0 < count)
                 Thread.Sleep(20);
 
+            // A load that starts after the wait above takes the same lock, so it cannot run
+            // while the entries and buffers are moved.
+            get_sem.EnterWriteLock();
             thumb_entries.Clear();
 
             // Entries are cleared first, so nothing still points into these buffers when they
@@ -78,6 +81,7 @@ namespace ThumbViewer.Models
                 buffer_stock.AddLast(buffer);
             }
             buffer_inuse.Clear();
+            get_sem.ExitWriteLock();
         }
 
         /// <summary>
@@ -273,7 +277,10 @@ namespace ThumbViewer.Models
                         stream.Position = 8;
 
                         // 格納時ロック
-                        lock (thumb_entries)
+                        // The lookups take get_sem as well, so they never see the dictionary or
+                        // the buffer lists while this changes them.
+                        get_sem.EnterWriteLock();
+                        try
                         {
                             foreach (var _grp in grp)
                             {
@@ -316,6 +323,10 @@ namespace ThumbViewer.Models
                                 stream.Read(buffer, 0, (int)length);
                             }
                         }
+                        finally
+                        {
+                            get_sem.ExitWriteLock();
+                        }
                     }
                 }
                 catch (Exception e)
@@ -325,10 +336,11 @@ namespace ThumbViewer.Models
                     Function.DisplayException("サムネイル読込中にエラーが発生しました。", e, -1);
                     return;
                 }
-            });
+            }).ConfigureAwait(false);
 
-            // This runs after the background work finishes, which releases the waits in the other
-            // methods.
+            // This runs on a pool thread after the background work finishes, which releases the
+            // waits in the other methods. It must not need the caller's thread, which may be
+            // sleeping in one of those waits.
             Interlocked.Decrement(ref count);
         }
 
@@ -412,7 +424,9 @@ namespace ThumbViewer.Models
         public void OptimizeBuffer()
         {
             // Only spare buffers are dropped. Buffers still referenced by entries stay.
+            get_sem.EnterWriteLock();
             buffer_stock.Clear();
+            get_sem.ExitWriteLock();
         }
 
         /// <summary>
@@ -429,6 +443,8 @@ namespace ThumbViewer.Models
             while (0 < count)
                 Thread.Sleep(20);
 
+            // A load that starts after the wait above waits for this lock instead.
+            get_sem.EnterReadLock();
             try
             {
                 // A single encode buffer is reused for every item. SetLength(0) below empties it
@@ -524,6 +540,10 @@ namespace ThumbViewer.Models
                 Function.DisplayException("サムネイル保存中にエラーが発生しました。", e, -1);
                 return false;
             }
+            finally
+            {
+                get_sem.ExitReadLock();
+            }
 
             return true;
         }
@@ -540,8 +560,12 @@ namespace ThumbViewer.Models
         {
             if (disposing)
             {
+                // A running load still uses get_sem, so it is disposed only after loads end.
+                while (0 < count)
+                    Thread.Sleep(20);
                 thumb_entries.Clear();
                 buffer_inuse.Clear();
+                get_sem.Dispose();
             }
         }
 

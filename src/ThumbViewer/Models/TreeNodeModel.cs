@@ -138,6 +138,7 @@ namespace ThumbViewer.Models
 
 		/// <summary>
 		/// Adds nodes to master depth-first by appending, so it must run on an emptied master.
+		/// Only children of expanded nodes are shown; collapsed ones are re-sorted but not added.
 		/// </summary>
 		private void ReorderNode(TreeNodeModelComparer compare_)
 		{
@@ -147,7 +148,7 @@ namespace ThumbViewer.Models
 			foreach (var x in SubNode) tmp.Add(x);
 			SubNode = tmp;
 			foreach (var node in SubNode) {
-				master.Add(node);
+				if (State.Value == ExpandState.Expanded) master.Add(node);
 				node.ReorderNode(compare);
 			}
 		}

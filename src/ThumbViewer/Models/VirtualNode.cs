@@ -177,6 +177,8 @@ namespace ThumbViewer.Models
 								// A null shell item skips the path but keeps it in Items.
 								if( tree == null ){ continue; }
 								node = new RealNode( this, tree );
+								// The node owns the item now, so a later failure must not release it.
+								tree = null;
 								new_nodes ??= new( compare );
 								new_nodes.Add( node );
 							}
@@ -353,6 +355,8 @@ namespace ThumbViewer.Models
 						src = Win32API.SHCreateItemFromParsingName( path, IntPtr.Zero, Guids.IID_IShellItem2 ) as IShellItem2;
 						if( src == null ){ continue; }
 						item = new RealNode( this, src );
+						// The node owns the item now, so a later failure must not release it.
+						src = null;
 						new_nodes ??= new( compare );
 						new_nodes.Add( item );
 					}
