@@ -138,6 +138,7 @@ namespace Win32
         FONTS = 0x0014,
         APPDATA = 0x001a,
         LOCAL_APPDATA = 0x001c,
+        COMMON_APPDATA = 0x0023,
         WINDOWS = 0x0024,
         SYSTEM = 0x0025,
         PROGRAM_FILES = 0x0026,

@@ -108,7 +108,7 @@ namespace ThumbViewer.ViewModels
             CandidateList.Add(new SpecialFolder("フォント", Win32.Guids.FOLDERID_Fonts, Win32.CSIDL.FONTS));
             CandidateList.Add(new SpecialFolder("プログラムファイル", Win32.Guids.FOLDERID_ProgramFiles, Win32.CSIDL.PROGRAM_FILES));
             if (Environment.Is64BitOperatingSystem == true) CandidateList.Add(new SpecialFolder("プログラムファイル(x86)", Win32.Guids.FOLDERID_ProgramFilesX86, Win32.CSIDL.PROGRAM_FILESX86));
-            CandidateList.Add(new SpecialFolder("プログラムデータ", Win32.Guids.FOLDERID_ProgramData, Win32.CSIDL.UNAVAILABLE));
+            CandidateList.Add(new SpecialFolder("プログラムデータ", Win32.Guids.FOLDERID_ProgramData, Win32.CSIDL.COMMON_APPDATA));
             CandidateList.Add(new SpecialFolder("OneDrive", Win32.Guids.FOLDERID_SkyDrive, Win32.CSIDL.UNAVAILABLE));
             CandidateList.Add(new SpecialFolder("仮想フォルダ", Win32.Guids.FOLDERID_VirtualFolder, Win32.CSIDL.FAVORITES));
         }
