@@ -113,11 +113,11 @@ namespace ThumbViewer.Models
 			}
 		}
 
-		public async ValueTask OnThumbSettingChanged(object b, System.ComponentModel.PropertyChangedEventArgs _)
+		public async ValueTask OnThumbSettingChanged(object sender, System.ComponentModel.PropertyChangedEventArgs _)
 		{
 			await Exclusive(true);
-			ItemModel[] del = full_list.Values.Where(x => x.Processed).ToArray();
-			foreach(var x in del)
+			ItemModel[] processed = full_list.Values.Where(x => x.Processed).ToArray();
+			foreach(var x in processed)
 			{
 				x.ResetThumbnail();
 			}
@@ -154,12 +154,10 @@ namespace ThumbViewer.Models
 				switch(x)
 				{
 					case RealNode node:
-						var temp = await Task.Run(() => UpdateItem(node, node.IsCompress, add_list));
-						add_list = temp;
+						add_list = await Task.Run(() => UpdateItem(node, node.IsCompress, add_list));
 						break;
 					case VirtualNode node:
-						var temp2 = await Task.Run(() => UpdateItem(node, add_list));
-						add_list = temp2;
+						add_list = await Task.Run(() => UpdateItem(node, add_list));
 						break;
 				}
 			}
@@ -426,7 +424,7 @@ namespace ThumbViewer.Models
 			if(thumb_stop_flag) return;
 
 			int phase = 0;
-			object exclusive = new();
+			object walk_lock = new();
 
 			// Visible items are walked first, then the whole filtered list, then the hidden or
 			// filtered-out entries when full_list holds more than ItemList. Slot 0 is rebuilt from
@@ -439,13 +437,13 @@ namespace ThumbViewer.Models
 			bool complete = false;
 			Parallel.For(0, Math.Min(Setting.MainOption.MaxThreadNum.Value, Environment.ProcessorCount), _ =>
 			{
-				byte[] temp = null;
+				byte[] buf = null;
 				for(ItemModel entry = null; ; )
 				{
 					// One lock covers the shared enumerators, the phase and the Flag/Processed
 					// marks. Each entry is therefore handed to exactly one worker, and only the
 					// thumbnail work runs outside the lock.
-					lock(exclusive)
+					lock(walk_lock)
 					{
 						if(thumb_stop_flag) return;
 						// After a scroll the walk restarts at phase 0 with the new visible slice.
@@ -506,7 +504,7 @@ namespace ThumbViewer.Models
 
 						using Stream stream = Function.OpenSubFile(represent_node.ArchiveRoot, entry.IsShortcut ? entry.ShortcutTarget : entry.FullPath);
 
-						if(thumbnail.MakeThumbnail(stream, ext, out bitmap, out width, out height, ref temp))
+						if(thumbnail.MakeThumbnail(stream, ext, out bitmap, out width, out height, ref buf))
 						{
 							entry.SetThumbnail(bitmap, width, height);
 							thumb_changed = true;
@@ -617,7 +615,7 @@ namespace ThumbViewer.Models
 					// failed.
 					lock(enum_items)
 					{
-						if(enum_items.Next(1, out shell, ref count) != 0) break;
+						if(enum_items.Next(1, out shell, ref count) != (int)HResult.S_OK) break;
 					}
 					ItemModel model;
 					try
@@ -926,7 +924,7 @@ namespace ThumbViewer.Models
 					IShellItem2 shell;
 					lock(enum_items)
 					{
-						if(enum_items.Next(1, out shell, ref count) != 0) break;
+						if(enum_items.Next(1, out shell, ref count) != (int)HResult.S_OK) break;
 					}
 
 					string path = shell.GetDisplayName(SIGDN.DESKTOPABSOLUTEPARSING);
