@@ -108,11 +108,11 @@ namespace ThumbViewer.Models
             get_sem.EnterReadLock();
             // Only the lookup holds the read lock. The checks below work on the ThumbInfo object
             // that was returned.
-            bool b = thumb_entries.TryGetValue(path, out ThumbInfo thumb);
+            bool found = thumb_entries.TryGetValue(path, out ThumbInfo thumb);
             get_sem.ExitReadLock();
 
             // On a miss the outputs stay null and 0.
-            if (!b)
+            if (!found)
                 return false;
 
             // 日時が異なる場合は除去して false
@@ -206,7 +206,7 @@ namespace ThumbViewer.Models
             await Task.Run(() =>
             {
                 // 読込単位 格納数は前後して良い
-                var grp = new List<List<(ThumbInfo, string)>>();
+                var groups = new List<List<(ThumbInfo, string)>>();
 
                 try
                 {
@@ -226,17 +226,17 @@ namespace ThumbViewer.Models
                             // The last 8 bytes hold the position where the index starts.
                             // SaveThumbnail writes it.
                             stream.Position = stream.Length - 8;
-                            long total = reader.ReadInt64();
+                            long index_pos = reader.ReadInt64();
 
                             // An index position past the end of the stream means the file is
                             // damaged, so nothing is loaded.
-                            if (total < 0 || stream.Length < total)
+                            if (index_pos < 0 || stream.Length < index_pos)
                                 return;
 
-                            stream.Position = total;
+                            stream.Position = index_pos;
 
                             // 初期化
-                            grp.Add(new List<(ThumbInfo, string)>());
+                            groups.Add(new List<(ThumbInfo, string)>());
                             long length = 0;
                             // Index entries are read until 32 or fewer bytes are left, which
                             // leaves room for the 8-byte trailer.
@@ -262,14 +262,14 @@ namespace ThumbViewer.Models
                                     // A new group starts whenever the next entry would overflow 4
                                     // MiB. For example, entries of 3 MiB and 2 MiB go to separate
                                     // buffers. Any single entry fits, because of the check above.
-                                    grp.Add(new List<(ThumbInfo, string)>());
+                                    groups.Add(new List<(ThumbInfo, string)>());
                                     length = 0;
                                 }
                                 length += thumb.length;
 
                                 // Groups keep index order. This order matches the order the data
                                 // was written, so the data can be read back in sequence.
-                                grp.Last().Add((thumb, entry));
+                                groups.Last().Add((thumb, entry));
                             }
                         }
 
@@ -282,7 +282,7 @@ namespace ThumbViewer.Models
                         get_sem.EnterWriteLock();
                         try
                         {
-                            foreach (var _grp in grp)
+                            foreach (var group in groups)
                             {
                                 byte[] buffer;
 
@@ -304,7 +304,7 @@ namespace ThumbViewer.Models
                                 long length = 0;
 
                                 // 各サムネイルのバッファ位置を設定
-                                foreach (var (thumb, entry) in _grp)
+                                foreach (var (thumb, entry) in group)
                                 {
                                     // サムネイル本体格納先バッファ
                                     thumb.data = buffer;
