@@ -85,10 +85,9 @@ namespace ThumbViewer.Models
 			try {
 				if (IsCompress) {
 					//【シェルから項目のデータを取得】データ更新日時
-					var r = Shell.GetFileTime(ref Win32.PKEY.DateModified);
+					var time = Shell.GetFileTime(ref Win32.PKEY.DateModified);
 					// Rebuilds the 64-bit FILETIME from its two 32-bit halves.
-					var temp = System.DateTime.FromFileTime(((long)r.dwHighDateTime << 32) + (uint)r.dwLowDateTime);
-					DateModifiedValue = temp.ToBinary();
+					DateModifiedValue = System.DateTime.FromFileTime(((long)time.dwHighDateTime << 32) + (uint)time.dwLowDateTime).ToBinary();
 					//(作成日時はなし) 
 					DateCreatedValue = 0;
 				} else {
@@ -152,9 +151,9 @@ namespace ThumbViewer.Models
 						continue;
 					}
 					var name = child.GetDisplayName(Win32.SIGDN.PARENTRELATIVEPARSING);
-					var find_list = SubNode.FirstOrDefault(x => x.FullName == name);
-					if (find_list != null) {
-						find_list.Flag = true;
+					var existing = SubNode.FirstOrDefault(x => x.FullName == name);
+					if (existing != null) {
+						existing.Flag = true;
 						Common.Function.SafeRelease(ref child);
 						continue;
 					}
@@ -308,14 +307,14 @@ namespace ThumbViewer.Models
 				State.Value = ExpandState.Collapsed;
 				return;
 			}
-			var tempold = ExpandState.Leaf;
+			var state = ExpandState.Leaf;
 			// Declared here so the finally below restores and releases them after an error too.
 			Win32.SEM? save_err = null;
 			Win32.IEnumShellItems enum_items = null;
 			Win32.IShellItem2 child = null;
 			try {
 				if (IsCompress) {
-					if (Common.ArchiveLib.HasSubFolder(ArchiveRoot, FullPath)) tempold = ExpandState.Collapsed;
+					if (Common.ArchiveLib.HasSubFolder(ArchiveRoot, FullPath)) state = ExpandState.Collapsed;
 				} else {
 					save_err = Win32.Win32API.SetErrorMode(Win32.SEM.FAILCRITICALERRORS);
 					var bhid = Win32.Guids.BHID_StorageEnum;
@@ -354,7 +353,7 @@ namespace ThumbViewer.Models
 					}
 					if (found) {
 						Common.Function.SafeRelease(ref child);
-						tempold = ExpandState.Collapsed;
+						state = ExpandState.Collapsed;
 					}
 				}
 			}
@@ -364,7 +363,7 @@ namespace ThumbViewer.Models
 				Common.Function.SafeRelease(ref child);
 				Common.Function.SafeRelease(ref enum_items);
 				// Runs even after an error, so a failed probe leaves the node a leaf.
-				State.Value = tempold;
+				State.Value = state;
 			}
 		}
 

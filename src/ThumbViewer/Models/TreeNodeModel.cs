@@ -117,11 +117,11 @@ namespace ThumbViewer.Models
 		protected bool RemoveNode(TreeNodeModel node, bool skip_self)
 		{
 			var res = false;
-			var myidx = node.IndentCount;
+			var indent = node.IndentCount;
 			var idx = master.IndexOf(node);
 			var len = 1;
 			if (idx < 0) return false;
-			while (idx + len < master.Count && myidx < master[idx + len].IndentCount) len++;
+			while (idx + len < master.Count && indent < master[idx + len].IndentCount) len++;
 			if (skip_self) {
 				idx++;
 				len--;
