@@ -144,7 +144,7 @@ namespace ThumbViewer.Models
 		public void RegisterRealItems( params string[] real_paths )
 		{
 			SortedSet<TreeNodeModel> new_nodes = null;
-			IShellItem2 tree = null;
+			IShellItem2 shell = null;
 			TreeNodeModel node;
 			if( Items == null )
 			{
@@ -173,18 +173,18 @@ namespace ThumbViewer.Models
 						{
 							try
 							{
-								tree = Win32API.SHCreateItemFromParsingName( path, IntPtr.Zero, Guids.IID_IShellItem2 ) as IShellItem2;
+								shell = Win32API.SHCreateItemFromParsingName( path, IntPtr.Zero, Guids.IID_IShellItem2 ) as IShellItem2;
 								// A null shell item skips the path but keeps it in Items.
-								if( tree == null ){ continue; }
-								node = new RealNode( this, tree );
+								if( shell == null ){ continue; }
+								node = new RealNode( this, shell );
 								// The node owns the item now, so a later failure must not release it.
-								tree = null;
+								shell = null;
 								new_nodes ??= new( compare );
 								new_nodes.Add( node );
 							}
 							catch
 							{
-								Function.SafeRelease( ref tree );
+								Function.SafeRelease( ref shell );
 							}
 						}
 						else
@@ -342,7 +342,7 @@ namespace ThumbViewer.Models
 
 		void SearchSubDirectory()
 		{
-			IShellItem2 src = null;
+			IShellItem2 shell = null;
 			TreeNodeModel item;
 			SortedSet<TreeNodeModel> new_nodes = null;
 			if( Items == null ){ return; }
@@ -352,17 +352,17 @@ namespace ThumbViewer.Models
 				{
 					try
 					{
-						src = Win32API.SHCreateItemFromParsingName( path, IntPtr.Zero, Guids.IID_IShellItem2 ) as IShellItem2;
-						if( src == null ){ continue; }
-						item = new RealNode( this, src );
+						shell = Win32API.SHCreateItemFromParsingName( path, IntPtr.Zero, Guids.IID_IShellItem2 ) as IShellItem2;
+						if( shell == null ){ continue; }
+						item = new RealNode( this, shell );
 						// The node owns the item now, so a later failure must not release it.
-						src = null;
+						shell = null;
 						new_nodes ??= new( compare );
 						new_nodes.Add( item );
 					}
 					catch
 					{
-						Function.SafeRelease( ref src );
+						Function.SafeRelease( ref shell );
 					}
 				}
 			}
@@ -458,8 +458,8 @@ namespace ThumbViewer.Models
 		public bool UpdateDrives()
 		{
 			string path;
-			IShellItem2 tree = null;
-			IEnumShellItems items = null;
+			IShellItem2 computer = null;
+			IEnumShellItems enum_items = null;
 			SortedSet<TreeNodeModel> add_nodes = null;
 			uint fetched = 0;
 			var ret = false;
@@ -467,10 +467,10 @@ namespace ThumbViewer.Models
 			try
 			{
 				foreach( var node in SubNode ){ node.Flag = node.Kind != NodeKinds.Drive; }
-				tree = Win32API.SHGetKnownFolderItem( Guids.FOLDERID_ComputerFolder, 0, IntPtr.Zero, Guids.IID_IShellItem2 ) as IShellItem2;
+				computer = Win32API.SHGetKnownFolderItem( Guids.FOLDERID_ComputerFolder, 0, IntPtr.Zero, Guids.IID_IShellItem2 ) as IShellItem2;
 				{
-					items = tree.BindToHandler( IntPtr.Zero, Guids.BHID_StorageEnum, Guids.IID_IEnumShellItems ) as IEnumShellItems;
-					while( items.Next( 1, out var item, ref fetched ) == 0 )
+					enum_items = computer.BindToHandler( IntPtr.Zero, Guids.BHID_StorageEnum, Guids.IID_IEnumShellItems ) as IEnumShellItems;
+					while( enum_items.Next( 1, out var item, ref fetched ) == (int)HResult.S_OK )
 					{
 						if( item.GetAttributes( SFGAOF.FILESYSTEM ) == 0 )
 						{
@@ -542,8 +542,8 @@ namespace ThumbViewer.Models
 			{
 				Function.DisplayException( "ドライブ更新中にエラーが発生しました。", e );
 			}
-			Function.SafeRelease( ref items );
-			Function.SafeRelease( ref tree );
+			Function.SafeRelease( ref enum_items );
+			Function.SafeRelease( ref computer );
 			Setting.DecrementDisable();
 			return ret;
 		}
