@@ -32,13 +32,13 @@ namespace ThumbViewer.ViewModels
 			Min.Value = int.Parse(date_time.Substring(14, 2));
 			Sec.Value = int.Parse(date_time.Substring(17, 2));
 		}
-		public DateFilterModel(DateFilterModel ob)
+		public DateFilterModel(DateFilterModel source)
 		{
-			Valid.Value = ob.Valid.Value;
-			DateString.Value = ob.DateString.Value;
-			Hour.Value = ob.Hour.Value;
-			Min.Value = ob.Min.Value;
-			Sec.Value = ob.Sec.Value;
+			Valid.Value = source.Valid.Value;
+			DateString.Value = source.DateString.Value;
+			Hour.Value = source.Hour.Value;
+			Min.Value = source.Min.Value;
+			Sec.Value = source.Sec.Value;
 		}
 
 		public void SetDate(DateTime date_time)

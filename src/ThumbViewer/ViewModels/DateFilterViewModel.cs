@@ -25,9 +25,9 @@ namespace ThumbViewer.ViewModels
 			Kind = FilterKinds.日時;
 			// The upper bound defaults to tomorrow at 00:00:00, so every file dated today falls
 			// inside the range.
-			var today = DateTime.Today.AddDays(1.0);
+			var tomorrow = DateTime.Today.AddDays(1.0);
 			Min = new DateFilterModel($"{DateTime.Today.Year}/01/01 00:00:00");
-			Max = new DateFilterModel($"{today.Year}/{today.Month:D2}/{today.Day:D2} 00:00:00");
+			Max = new DateFilterModel($"{tomorrow.Year}/{tomorrow.Month:D2}/{tomorrow.Day:D2} 00:00:00");
 		}
 
 		public override bool Apply()
@@ -52,11 +52,11 @@ namespace ThumbViewer.ViewModels
 		/// <returns>フィルタリング対象なら true 。</returns>
 		public override bool IsFiltered(ItemModel item)
 		{
-			var tmp = (DateKind.Value == DateKinds.作成日時) ? item.DateCreatedString : item.DateModifiedString;
+			var date = (DateKind.Value == DateKinds.作成日時) ? item.DateCreatedString : item.DateModifiedString;
 			// Both ends are inclusive. This relies on the item's date strings using the same
 			// format as ToString.
-			if(tmp.CompareTo(min_str) < 0) { return false; }
-			if(0 < tmp.CompareTo(max_str)) { return false; }
+			if(date.CompareTo(min_str) < 0) { return false; }
+			if(0 < date.CompareTo(max_str)) { return false; }
 			return true;
 		}
 	}
