@@ -78,8 +78,8 @@ namespace ThumbViewer.ViewModels
 		{
 			// Built once per process, so monitors added or removed later are not reflected in the
 			// list.
-			var clientSize = System.Windows.Forms.Screen.AllScreens.Length;
-			ScreenList = new string[clientSize + 1];
+			var screenCount = System.Windows.Forms.Screen.AllScreens.Length;
+			ScreenList = new string[screenCount + 1];
 			ScreenList[0] = "自動選択";
 			for(int i = 1; i < ScreenList.Length; i++) {
 				if(System.Windows.Forms.Screen.AllScreens[i - 1].Primary) {

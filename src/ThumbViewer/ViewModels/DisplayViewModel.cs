@@ -325,10 +325,7 @@ namespace ThumbViewer.ViewModels
             // with no mirror.
             if (!(bitmap.Metadata is BitmapMetadata metadata)) return;
 
-            object obj;
-            ushort orientation;
-            if ((obj = metadata.GetQuery("/app1/{ushort=0}/{ushort=274}")) is ushort) orientation = (ushort)obj;
-            else return;
+            if (!(metadata.GetQuery("/app1/{ushort=0}/{ushort=274}") is ushort orientation)) return;
 
             // Orientation values outside 1 to 8 fall to default and keep the zero angle with no
             // mirror.
@@ -368,11 +365,11 @@ namespace ThumbViewer.ViewModels
             {
                 if (stream == null) return false;
 
-                string extention = Path.GetExtension(path);
+                string extension = Path.GetExtension(path);
                 using (BinaryReader reader = new BinaryReader(stream))
                 {
                     /*** APNG ***/
-                    if (string.Compare(extention, ".png", true) == 0 || string.Compare(extention, ".apng", true) == 0)
+                    if (string.Compare(extension, ".png", true) == 0 || string.Compare(extension, ".apng", true) == 0)
                     {
                         try
                         {
@@ -383,7 +380,7 @@ namespace ThumbViewer.ViewModels
                     }
 
                     /*** GIF ***/
-                    if (string.Compare(extention, ".gif", true) == 0)
+                    if (string.Compare(extension, ".gif", true) == 0)
                     {
                         try
                         {
