@@ -102,11 +102,11 @@ namespace ThumbViewer.ViewModels
 			// unreadable file, or any load error, gives a transparent brush.
 			BackgroundBrush =
 				UseBackgroundImage.CombineLatest<bool, string, int, Brush>(BackgroundImageName, BackgroundImageAlpha
-				, (b, s, o) => {
-					if(b == false) { return Brushes.Transparent; }
+				, (use, name, alpha) => {
+					if(use == false) { return Brushes.Transparent; }
 					try {
 						var image = new BitmapImage();
-						using(var stream = Function.OpenStream(Function.ToAbsolutePath(s), null)) {
+						using(var stream = Function.OpenStream(Function.ToAbsolutePath(name), null)) {
 							if(stream == null) { return Brushes.Transparent; }
 							image.BeginInit();
 							image.StreamSource = stream;
@@ -121,7 +121,7 @@ namespace ThumbViewer.ViewModels
 							// Alpha is treated as transparency: 0 gives opacity 1.0, 255 gives
 							// 0.0, and 51 gives 0.8. The image is tiled at its own pixel size.
 							return new ImageBrush(image) {
-								Opacity = (255 - o) / 255.0,
+								Opacity = (255 - alpha) / 255.0,
 								Stretch = Stretch.None,
 								TileMode = TileMode.Tile,
 								Viewport = new Rect(0, 0, image.PixelWidth, image.PixelHeight),

@@ -140,9 +140,9 @@ namespace ThumbViewer.ViewModels
         {
             BackgroundBrush = UseBackgroundImage.CombineLatest(
                 BackgroundImageName, BackgroundImageAlpha,
-                (b, s, o) =>
+                (use, name, alpha) =>
                 {
-                    if (!b)
+                    if (!use)
                     {
                         return (Brush)Brushes.Transparent;
                     }
@@ -151,16 +151,16 @@ namespace ThumbViewer.ViewModels
                         try
                         {
                             var image = new BitmapImage();
-                            using (var st = Function.OpenStream(Function.ToAbsolutePath(s)))
+                            using (var stream = Function.OpenStream(Function.ToAbsolutePath(name)))
                             {
                                 // A missing or unopenable file gives a transparent background
                                 // instead of an error.
-                                if (st == null)
+                                if (stream == null)
                                 {
                                     return (Brush)Brushes.Transparent;
                                 }
                                 image.BeginInit();
-                                image.StreamSource = st;
+                                image.StreamSource = stream;
                                 // OnLoad decodes the whole image during EndInit, which is needed
                                 // because the stream is disposed when the using block ends.
                                 image.CacheOption = BitmapCacheOption.OnLoad;
@@ -171,7 +171,7 @@ namespace ThumbViewer.ViewModels
                                 image.Freeze();
                                 return new ImageBrush(image)
                                 {
-                                    Opacity = (double)(0xFF - o) / 0xFF,
+                                    Opacity = (double)(0xFF - alpha) / 0xFF,
                                     Stretch = Stretch.None,
                                     TileMode = TileMode.Tile,
                                     Viewport = new Rect(0, 0, image.PixelWidth, image.PixelHeight),
@@ -346,10 +346,10 @@ namespace ThumbViewer.ViewModels
         private void BackImageRef()
         {
             // An empty result means the dialog was cancelled, and the current name is kept.
-            string dat = Function.FileRef(Function.ToAbsolutePath(BackgroundImageName.Value), "画像ファイル|*.bmp;*.png;*.jpg;*.gif|すべてのファイル|*.*");
-            if (!string.IsNullOrEmpty(dat))
+            string path = Function.FileRef(Function.ToAbsolutePath(BackgroundImageName.Value), "画像ファイル|*.bmp;*.png;*.jpg;*.gif|すべてのファイル|*.*");
+            if (!string.IsNullOrEmpty(path))
             {
-                BackgroundImageName.Value = dat;
+                BackgroundImageName.Value = path;
             }
         }
 
