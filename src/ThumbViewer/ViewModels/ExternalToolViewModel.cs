@@ -744,11 +744,11 @@ namespace ThumbViewer.ViewModels
 		/// </summary>
 		private void ToolRemove()
 		{
-			var bkIndex = ToolIndex.Value;
+			var index = ToolIndex.Value;
 			ToolList.RemoveAt(ToolIndex.Value);
 			// Same clamping as for bookmarks: the selection moves to the new last item, or to -1
 			// when no tools remain.
-			ToolIndex.Value = Math.Min(bkIndex, ToolList.Count - 1);
+			ToolIndex.Value = Math.Min(index, ToolList.Count - 1);
 			SetNo();
 		}
 
