@@ -138,8 +138,8 @@ namespace ThumbViewer.ViewModels
                 .ToReadOnlyReactivePropertySlim()
                 .AddTo(Disposables);
 
-            // The column at ListSortBy index 2 is marked as the initial ascending sort.
-            SortDirection[2].Value = ListSortDirection.Ascending;
+            // The extension column is marked as the initial ascending sort.
+            SortDirection[(int)ListSortBy.FileExt].Value = ListSortDirection.Ascending;
 
             list_model.CancelRequest += () => CancelRequest();
             Setting.Dpi.PropertyChanged += OnDpiChanged;
@@ -443,7 +443,7 @@ namespace ThumbViewer.ViewModels
         /// <summary>
         /// [イベント] オプション設定変更
         /// </summary>
-        private async void OnThumbSettingChanged(object _, PropertyChangedEventArgs __)
+        private async void OnThumbSettingChanged(object sender, PropertyChangedEventArgs e)
         {
             // Paired with DecrementDisable at the end. The two calls must stay balanced around the
             // await.
@@ -463,7 +463,7 @@ namespace ThumbViewer.ViewModels
 
             // Scroll limits are fixed before the model reloads, so nothing shown during the await
             // uses a page past the end.
-            await list_model.OnThumbSettingChanged(_, __);
+            await list_model.OnThumbSettingChanged(sender, e);
 
             // リスト更新
             OnItemChanged(false);
@@ -546,9 +546,9 @@ namespace ThumbViewer.ViewModels
                         {
                             // The current subfolder setting is passed on, so removal follows the
                             // same recursion as the listing.
-                            var op = list_model.Recursion.Value;
+                            var recursion = list_model.Recursion.Value;
                             var items = list_model.Where(x => x.IsSelected.Value).ToArray();
-                            vnode.RemoveItemsAndNodes(op, items);
+                            vnode.RemoveItemsAndNodes(recursion, items);
                             // A virtual node does not raise a file change, so the list is
                             // refreshed explicitly.
                             await list_model.ExecuteKeyAction(FileKeyAction.ファイルリスト更新);
@@ -701,8 +701,8 @@ namespace ThumbViewer.ViewModels
                 case FileKeyAction.外部ツール7実行:
                 case FileKeyAction.外部ツール8実行:
                 case FileKeyAction.外部ツール9実行:
-                    // Tool actions map to an index by subtracting 700 from their enum value.
-                    ExecuteExternalTool((int)act - 700);
+                    // Tool actions map to an index by their offset from the first tool action.
+                    ExecuteExternalTool((int)act - (int)FileKeyAction.外部ツール1実行);
                     break;
 
                 default:
@@ -951,18 +951,18 @@ namespace ThumbViewer.ViewModels
             {
                 // Walking backwards, the indices must strictly decrease. If one does not, the list
                 // is out of order (for example after a sort), and it is rebuilt from scratch.
-                var tmp = Int32.MaxValue;
+                var prev_index = Int32.MaxValue;
                 for (int i = DetailDispList.Count - 1; 0 <= i; --i)
                 {
                     if (DetailDispList[i].Index < begin_index || end_index <= DetailDispList[i].Index)
                         DetailDispList.RemoveAt(i);
-                    else if (tmp <= DetailDispList[i].Index)
+                    else if (prev_index <= DetailDispList[i].Index)
                     {
                         DetailDispList.Clear();
                         break;
                     }
                     else
-                        tmp = DetailDispList[i].Index;
+                        prev_index = DetailDispList[i].Index;
                 }
             }
 
