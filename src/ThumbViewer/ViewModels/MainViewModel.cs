@@ -202,7 +202,7 @@ namespace ThumbViewer.ViewModels
 		/// <summary>
 		/// タブ削除
 		/// </summary>
-		private void RemoveTag(object target)
+		private void RemoveTab(object target)
 		{
 			// The last tab can never be removed, so cur_tab is never left without a tab.
 			if (TabList.Count <= 1)
@@ -326,7 +326,7 @@ namespace ThumbViewer.ViewModels
 		/// </summary>
 		private void OnTabClose(object tab)
 		{
-			RemoveTag(tab);
+			RemoveTab(tab);
 		}
 		#endregion
 
@@ -933,10 +933,10 @@ namespace ThumbViewer.ViewModels
 		/// <summary>
 		/// ブックマーク登録削除
 		/// </summary>
-		private void AddBookmark(bool how)
+		private void AddBookmark(bool add)
 		{
 			string path = cur_tab.SelNode.TreePath;
-			if (how)
+			if (add)
 			{
 				Setting.ExternalTool.AddBookmark(path);
 			}
@@ -1006,7 +1006,7 @@ namespace ThumbViewer.ViewModels
 					break;
 
 				case FileKeyAction.タブを削除:
-					RemoveTag(cur_tab);
+					RemoveTab(cur_tab);
 					break;
 
 				case FileKeyAction.タブをコピー:
