@@ -271,8 +271,7 @@ namespace ThumbViewer.ViewModels
 		{
 			if (Setting.ShowExif.Value)
 			{
-				var item1 = cur_tab.FocusItem1;
-				Exif.SetExif(item1?.FullPath, cur_tab.ArchiveRoot);
+				Exif.SetExif(cur_tab.FocusItem1?.FullPath, cur_tab.ArchiveRoot);
 			}
 			else
 			{
@@ -980,9 +979,9 @@ namespace ThumbViewer.ViewModels
 				case FileKeyAction.ブックマーク8に移動:
 				case FileKeyAction.ブックマーク9に移動:
 					// The bookmark-jump actions are assumed to have consecutive enum values, so
-					// subtracting 502 turns the first into index 0. Changing the enum numbering
+					// subtracting the first one turns it into index 0. Changing the enum numbering
 					// breaks this mapping.
-					await ExecuteBookmark((int)act - 502);
+					await ExecuteBookmark(act - FileKeyAction.ブックマーク1に移動);
 					break;
 
 				case FileKeyAction.ディスプレイOFF:
