@@ -222,23 +222,23 @@ namespace ThumbViewer.ViewModels
 				//----- ノード展開
 				if(node.Kind == NodeKinds.Virtual) {
 					//----- 仮想ドロップ先ならD&Dを展開
-					if(!(node is VirtualNode node2)) {
-						node2 = Folders.Root;
+					if(!(node is VirtualNode v_node)) {
+						v_node = Folders.Root;
 						string[] path_array = node.FullPath.Split(Path.DirectorySeparatorChar);
 						foreach (var name in path_array) {
-							var item = node2.SubNode?.OfType<VirtualNode>().FirstOrDefault(x => x.DispName == name);
+							var item = v_node.SubNode?.OfType<VirtualNode>().FirstOrDefault(x => x.DispName == name);
 							if(item == null) { return; }
-							node2 = item;
+							v_node = item;
 						}
 					}
 					//----- シェルのD&Dから来たものだけ受け入れる
 					var array = e.Data.GetData(DataFormats.FileDrop) as string[];
 					// Only shell file drops are registered; any other data format makes the array
 					// null.
-					node2.RegisterRealItems(array);
+					v_node.RegisterRealItems(array);
 
 					//----- 見てるフォルダに居たら更新
-					if(node2 == SelNode) { await ExecuteKeyAction(FileKeyAction.ファイルリスト更新); }
+					if(v_node == SelNode) { await ExecuteKeyAction(FileKeyAction.ファイルリスト更新); }
 					return;
 				}
 				//----- 実フォルダへ
@@ -389,8 +389,7 @@ namespace ThumbViewer.ViewModels
 				if(item.Kind != NodeKinds.Virtual) {
 					//--------------------
 					//----- ファイルリネームはここだけ
-					var list2 = new[] { (item.Shell, new_name) };
-					if(ContextMenuManager.ExecRename(list2)) {
+					if(ContextMenuManager.ExecRename(new[] { (item.Shell, new_name) })) {
 						// The new path is built from the old directory because the shell rename
 						// does not return it.
 						var dst_path = Path.Combine(Path.GetDirectoryName(item.FullPath), new_name);		// 移動先のパスが分かった
@@ -420,8 +419,7 @@ namespace ThumbViewer.ViewModels
 				if(string.IsNullOrEmpty(name)) {
 					name = operate.NewItem.IsFolder ? "新しいフォルダ" : "新しいファイル.txt";
 				}
-				var list = new[] { name };
-				ContextMenuManager.ExecNewItem(operate.NewItem.IsFolder, operate.NewItem.Destination, list);
+				ContextMenuManager.ExecNewItem(operate.NewItem.IsFolder, operate.NewItem.Destination, new[] { name });
 			} else {
 				//----- 仮想フォルダなので１つしか作れない
 				if(string.IsNullOrEmpty(name)) { name = "新しいフォルダ"; }
