@@ -68,14 +68,14 @@ namespace ThumbViewer.ViewModels
             TableOutputModel.SwapRequest += SwapColumn;
             // Saved columns are restored one JSON string each; a failure keeps the columns read so
             // far and drops the rest.
-            if (Setting.User.TryLoadArray(GetType().Name, out string[] ss))
+            if (Setting.User.TryLoadArray(GetType().Name, out string[] json_array))
             {
                 try
                 {
-                    foreach (var s in ss)
+                    foreach (var json in json_array)
                     {
-                        var x = JsonConvert.DeserializeObject<TableOutputModel>(s);
-                        if (x != null) Columns.Add(x);
+                        var column = JsonConvert.DeserializeObject<TableOutputModel>(json);
+                        if (column != null) Columns.Add(column);
                     }
                 }
                 catch { }
@@ -259,7 +259,7 @@ namespace ThumbViewer.ViewModels
 
                     // The range covers the sheet's full limits, 1,048,576 rows by 16,384 columns,
                     // so every cell gets the font, not just the filled ones.
-                    ws.Cells[1, 1, 1048576, 16384].Style.Font.SetFromFont(new Font("ＭＳ ゴシック", 9));
+                    ws.Cells[1, 1, ExcelPackage.MaxRows, ExcelPackage.MaxColumns].Style.Font.SetFromFont(new Font("ＭＳ ゴシック", 9));
                     pkg.Save();
                 }
 
