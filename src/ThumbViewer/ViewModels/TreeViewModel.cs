@@ -213,8 +213,7 @@ namespace ThumbViewer.ViewModels
                             case RealNode:
                                 ContextMenuManager.ExecDelete(RepresentNode.Shell);
                                 break;
-                            case VirtualNode:
-                                var v_parent = (VirtualNode)parent;
+                            case VirtualNode v_parent:
                                 // Top-level virtual roots are managed from the options dialog, so
                                 // only their descendants can be deleted here.
                                 if (RepresentNode.Parent == Root)
@@ -323,7 +322,7 @@ namespace ThumbViewer.ViewModels
                     {
                         switch (RepresentNode)
                         {
-                            case RealNode: ((RealNode)RepresentNode).Reflash(); break;
+                            case RealNode r_node: r_node.Reflash(); break;
                         }
                     }
                     break;
@@ -382,9 +381,9 @@ namespace ThumbViewer.ViewModels
                         // Virtual nodes use the view's own popup menu driven by menu_target. Real
                         // nodes get the shell context menu, and its result is turned into our
                         // requests.
-                        if (target is VirtualNode)
+                        if (target is VirtualNode v_node)
                         {
-                            menu_target = (VirtualNode)target;
+                            menu_target = v_node;
                             IsMenuOpen.Value = true;
                         }
                         else
@@ -907,7 +906,7 @@ namespace ThumbViewer.ViewModels
                 }
             }
 
-            var dst_node = dst_item is TreeNodeModel treeNode ? treeNode : null;
+            var dst_node = dst_item as TreeNodeModel;
             if (dst_node == null)
             {
                 if (dst_item == null)
