@@ -42,7 +42,7 @@ namespace ThumbViewer.Views
 		private void OnToolDrop(object sender, DragEventArgs e)
 		{
 			// ドラッグされたものが存在しないか、ファイル以外は無視
-			if (!(e.Data.GetData(DataFormats.FileDrop) is string[] what))
+			if (!(e.Data.GetData(DataFormats.FileDrop) is string[] paths))
 			{
 				return;
 			}
@@ -55,14 +55,14 @@ namespace ThumbViewer.Views
 			string		tmp;
 			// The first existing file sets the executable and the first existing folder sets the
 			// work folder. A mixed drop sets both, and a drop with neither changes nothing.
-			tmp										= what.FirstOrDefault(x => File.Exists(x));
+			tmp										= paths.FirstOrDefault(x => File.Exists(x));
 			if (!string.IsNullOrEmpty(tmp))
 			{
 				ExePath.Text						= tmp;
 			}
 
 			// フォルダが1つでも存在しているか？
-			tmp										= what.FirstOrDefault(x => Directory.Exists(x));
+			tmp										= paths.FirstOrDefault(x => Directory.Exists(x));
 			if (!string.IsNullOrEmpty(tmp))
 			{
 				WorkFolder.Text						= tmp;
@@ -75,7 +75,7 @@ namespace ThumbViewer.Views
 		private void OnBookmarkDrop(object sender, DragEventArgs e)
 		{
 			// ドラッグされたものが存在しないか、ファイル以外は無視
-			if (!(e.Data.GetData(DataFormats.FileDrop) is string[] what))
+			if (!(e.Data.GetData(DataFormats.FileDrop) is string[] paths))
 			{
 				return;
 			}
@@ -85,7 +85,7 @@ namespace ThumbViewer.Views
 
 
 			// フォルダが1つでも存在しているか？
-			foreach (var dir in what.Where(x => Directory.Exists(x)))
+			foreach (var dir in paths.Where(x => Directory.Exists(x)))
 			{
 				(DataContext as ExternalToolViewModel).AddBookmark(dir);
 			}

@@ -378,11 +378,11 @@ namespace ThumbViewer.Views
 				VirtualMaximize(true);
 		}
 
-		void VirtualMaximize(bool how)
+		void VirtualMaximize(bool maximize)
 		{
 			var screen = Screen.FromHandle(handle);
 
-			if (how)
+			if (maximize)
 			{
 				// 最大化時の挙動
 				WindowState = WindowState.Normal;
@@ -424,7 +424,7 @@ namespace ThumbViewer.Views
 
 				Restore.Visibility = Visibility.Collapsed;
 			}
-			Setting.User.Maximized = how;
+			Setting.User.Maximized = maximize;
 		}
 		#endregion
 

@@ -82,8 +82,8 @@ namespace ThumbViewer.Views
 				return;
 			}
 
-			var ti = sender as RadioButton;
-			if (!(ti?.Tag is string tag)) return;
+			var button = sender as RadioButton;
+			if (!(button?.Tag is string tag)) return;
 			if (!int.TryParse(tag, out var index)) return;
 			if (0 <= index && index < Tab.Items.Count)
 				Tab.SelectedIndex = index;

@@ -132,17 +132,17 @@ namespace ThumbViewer.Views
 		/// </summary>
 		private void OnEnter_Item(object sender, RoutedEventArgs e)
 		{
-			if (!(sender is FrameworkElement io_item))
+			if (!(sender is FrameworkElement item))
 			{
 				FocusRect.Visibility = Visibility.Collapsed;
 				return;
 			}
 
 			var point = new Point(0.0F, 0.0F);
-			point = io_item.PointToScreen(point);
+			point = item.PointToScreen(point);
 			point = Items.PointFromScreen(point);
 			FocusRect.Margin = new Thickness(3.0F, point.Y, 3.0F + (provider.VerticallyScrollable ? SystemParameters.VerticalScrollBarWidth : 0.0F), 0.0F);
-			FocusRect.Height = io_item.ActualHeight;
+			FocusRect.Height = item.ActualHeight;
 			FocusRect.Visibility = Visibility.Visible;
 		}
 
@@ -200,10 +200,10 @@ namespace ThumbViewer.Views
 			if (!MainOption.CanScroll.Value)
 				return;
 
-			var io_source = sender as FrameworkElement;
-			var point = e.GetPosition(io_source);
+			var source = sender as FrameworkElement;
+			var point = e.GetPosition(source);
 
-			if (io_source.ActualHeight < point.Y + SystemParameters.HorizontalScrollBarHeight)
+			if (source.ActualHeight < point.Y + SystemParameters.HorizontalScrollBarHeight)
 			{
 				up_scroll_timer.Stop();
 
