@@ -15,8 +15,8 @@ namespace Common {
 		/// Default MaxValue and MinValue are int.MaxValue and int.MinValue, so nothing is clamped
 		/// until a limit is set.
 		/// </summary>
-		public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register("MaxValue", typeof(int), typeof(SpinControl), new PropertyMetadata(0x7fffffff));
-		public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register("MinValue", typeof(int), typeof(SpinControl), new PropertyMetadata(unchecked((int)0x80000000)));
+		public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register("MaxValue", typeof(int), typeof(SpinControl), new PropertyMetadata(int.MaxValue));
+		public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register("MinValue", typeof(int), typeof(SpinControl), new PropertyMetadata(int.MinValue));
 		public static readonly DependencyProperty StepProperty = DependencyProperty.Register("Step", typeof(int), typeof(SpinControl), new PropertyMetadata(1));
 		public static readonly DependencyProperty HeaderTextProperty = DependencyProperty.Register("HeaderText", typeof(string), typeof(SpinControl), new PropertyMetadata(string.Empty));
 		public static readonly DependencyProperty TrailerTextProperty = DependencyProperty.Register("TrailerText", typeof(string), typeof(SpinControl), new PropertyMetadata(string.Empty));
