@@ -188,7 +188,7 @@ namespace Win32
             IFileOperation fo = null;
             try
             {
-                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
                 if (fo == null)
                 {
                     return;
@@ -218,7 +218,7 @@ namespace Win32
             IFileOperation fo = null;
             try
             {
-                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
                 if (fo == null)
                 {
                     return false;
@@ -249,7 +249,7 @@ namespace Win32
             IFileOperation fo = null;
             try
             {
-                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
                 if (fo == null)
                 {
                     return;

@@ -30,7 +30,7 @@ namespace Win32
         /// </summary>
         public static Guid IID_IEnumShellItems = new Guid("{70629033-e363-4a28-a567-0db78006e6d7}");
         /// <summary>
-        /// This is the interface requested from the object that CLSID_IFileOperation creates. The
+        /// This is the interface requested from the object that CLSID_FileOperation creates. The
         /// class ID and this interface ID are different values and can't stand in for each other.
         /// </summary>
         public static Guid IID_IFileOperation = new Guid("947aab5f-0a5c-4c13-b4d6-4bf7836fc9f8");
@@ -39,7 +39,7 @@ namespace Win32
 
 
         // CLSIDs (Class IDs)
-        public static Guid CLSID_IFileOperation = new Guid("3ad05575-8857-4850-9277-11b85bdb8e09");
+        public static Guid CLSID_FileOperation = new Guid("3ad05575-8857-4850-9277-11b85bdb8e09");
 
         // KnownFolders
         // https://docs.microsoft.com/ja-jp/windows/desktop/shell/knownfolderid

@@ -535,7 +535,7 @@ namespace ThumbViewer.ViewModels
 								if (!(e.Data is System.Runtime.InteropServices.ComTypes.IDataObject iDataObject))
 									return;
 
-								operation = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+								operation = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
 								if (Setting.DragAct == FileDragAction.移動)
 									operation.MoveItems(iDataObject, dst_node.Shell);
 								else
