@@ -16,7 +16,7 @@ namespace Win32
         PKEY(Guid fmtid_, Int32 pid_) { fmtid = fmtid_; pid = pid_; }
 
         // Use with IShellItem2.GetString
-        public static PKEY FileKind = new PKEY(new Guid("b725f130-47ef-101a-a5f1-02608c9eebac"), 4);
+        public static PKEY ItemTypeText = new PKEY(new Guid("b725f130-47ef-101a-a5f1-02608c9eebac"), 4);
 
         // Use with IShellItem2.GetFileTime
         public static PKEY DateModified = new PKEY(new Guid("b725f130-47ef-101a-a5f1-02608c9eebac"), 14);

@@ -358,7 +358,7 @@ namespace ThumbViewer.Models
 			// The first file kind seen for an extension is cached for every later item with it;
 			// the value is still read from the shell on each call even when the cache already
 			// holds it.
-			FileKind = file_kind_map.GetOrAdd(Ext, Shell.GetString(ref PKEY.FileKind));
+			FileKind = file_kind_map.GetOrAdd(Ext, Shell.GetString(ref PKEY.ItemTypeText));
 			// ショートカットの処理/measure for shortcut
 			bool is_shortcut = false;
 			// Archive items are never treated as shortcuts; only .lnk files are resolved, other
