@@ -31,7 +31,7 @@ namespace Win32
                 items = Win32API.SHCreateShellItemArrayFromIDLists(pidlList.Length, pidlList);
 
                 context_menu = items.BindToHandler(IntPtr.Zero, ref Guids.BHID_SFUIObject, ref Guids.IID_IContextMenu) as IContextMenu;
-                var collection = PresentationSource.FromVisual(Application.Current.MainWindow) as HwndSource;
+                var source = PresentationSource.FromVisual(Application.Current.MainWindow) as HwndSource;
 
                 menu = Win32API.CreatePopupMenu();
                 // Command IDs start at 1 and stop at 0x7FFF, so a result of zero always means
@@ -74,7 +74,7 @@ namespace Win32
                     TPM.LEFTALIGN | TPM.LEFTBUTTON | TPM.RETURNCMD,
                     System.Windows.Forms.Cursor.Position.X,
                     System.Windows.Forms.Cursor.Position.Y,
-                    collection.Handle,
+                    source.Handle,
                     IntPtr.Zero);
 
                 if (0 < result)
