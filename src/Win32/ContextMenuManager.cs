@@ -260,7 +260,7 @@ namespace Win32
                 {
                     foreach (var target in targets)
                     {
-                        fo.NewItem(dst, 16u, target, null, null);
+                        fo.NewItem(dst, (uint)System.IO.FileAttributes.Directory, target, null, null);
                     }
                 }
                 else
