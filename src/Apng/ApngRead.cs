@@ -89,7 +89,7 @@ namespace Apng
 
 						// Blend op 0 (source) clears the region, so the frame replaces the canvas
 						// instead of compositing over it.
-						if ((byte)fctl_list[i].blend_op == 0)
+						if (fctl_list[i].blend_op == BlendOp.Source)
 						{
 							clear	= Geometry.Combine(clear, new RectangleGeometry(fctl_list[i].rc), GeometryCombineMode.Union, null);
 						}
@@ -214,24 +214,24 @@ namespace Apng
 					// 解析
 					type	= reader.ReadUInt32();
 					// The type is read little-endian, so the first letter sits in the low byte.
-					if (type == (((uint)'I') | ((uint)'E' << 8) | ((uint)'N' << 16) | ((uint)'D' << 24)))
+					if (type == IEND.IntChunk)
 					{
 						break;
 					}
 
 					switch (type)
 					{
-					case ((uint)'a') | ((uint)'c' << 8) | ((uint)'T' << 16) | ((uint)'L' << 24):
+					case acTL.IntChunk:
 						// acTLがあるファイルのみApngと判定
 						actl_chunk	= true;
 						// The extra 4 bytes skip the CRC.
 						reader.BaseStream.Position	+= length + 4;
 						break;
-					case ((uint)'I') | ((uint)'H' << 8) | ((uint)'D' << 16) | ((uint)'R' << 24):
+					case IHDR.IntChunk:
 						// Png用
 						ihdr	= new IHDR(reader);
 						break;
-					case ((uint)'I') | ((uint)'D' << 8) | ((uint)'A' << 16) | ((uint)'T' << 24):
+					case IDAT.IntChunk:
 						// Png用
 						if (!actl_chunk)
 						{
@@ -251,7 +251,7 @@ namespace Apng
 							reader.BaseStream.Position	+= length + 4;
 						}
 						break;
-					case ((uint)'f') | ((uint)'c' << 8) | ((uint)'T' << 16) | ((uint)'L' << 24):
+					case fcTL.IntChunk:
 						// The fdAT list is added before its fcTL, so every index the decoder sees
 						// has one.
 						lock (exclusive)
@@ -260,7 +260,7 @@ namespace Apng
 							fctl_list.Add(new fcTL(reader));
 						}
 						break;
-					case ((uint)'f') | ((uint)'d' << 8) | ((uint)'A' << 16) | ((uint)'T' << 24):
+					case fdAT.IntChunk:
 						fdat_list.Last().Add(new fdAT(reader, length));
 						break;
 					default:
