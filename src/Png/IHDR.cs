@@ -48,7 +48,7 @@ namespace Png
         {
             // Thirteen bytes: width and height at 0 and 4, then the five single-byte fields at 8
             // to 12.
-            byte[] b = new byte[13];
+            byte[] b = new byte[length];
             Array.Copy(BitConverter.GetBytes(PngLib.ChangeEndian(w)), 0, b, 0, sizeof(int));
             Array.Copy(BitConverter.GetBytes(PngLib.ChangeEndian(h)), 0, b, sizeof(int), sizeof(int));
             b[8] = bpp;

@@ -28,7 +28,7 @@ namespace Png
         public void Write(BinaryWriter writer)
         {
             // Eight bytes: the frame count at 0 and the repeat count at 4, both big-endian.
-            byte[] b = new byte[8];
+            byte[] b = new byte[length];
             System.Array.Copy(System.BitConverter.GetBytes(PngLib.ChangeEndian(frame_num)), 0, b, 0, sizeof(int));
             System.Array.Copy(System.BitConverter.GetBytes(PngLib.ChangeEndian(repeat_num)), 0, b, 4, sizeof(int));
 

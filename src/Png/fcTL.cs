@@ -31,10 +31,10 @@ namespace Png
             seq_no = PngLib.ChangeEndian(reader.ReadUInt32());
             rc = new Rect()
             {
-                Width = (double)PngLib.ChangeEndian(reader.ReadUInt32()),
-                Height = (double)PngLib.ChangeEndian(reader.ReadUInt32()),
-                X = (double)PngLib.ChangeEndian(reader.ReadUInt32()),
-                Y = (double)PngLib.ChangeEndian(reader.ReadUInt32()),
+                Width = PngLib.ChangeEndian(reader.ReadUInt32()),
+                Height = PngLib.ChangeEndian(reader.ReadUInt32()),
+                X = PngLib.ChangeEndian(reader.ReadUInt32()),
+                Y = PngLib.ChangeEndian(reader.ReadUInt32()),
             };
             delay_num = PngLib.ChangeEndian(reader.ReadUInt16());
             delay_den = PngLib.ChangeEndian(reader.ReadUInt16());
@@ -47,7 +47,7 @@ namespace Png
         {
             // Twenty-six bytes: sequence number at 0, width, height, x and y at 4, 8, 12 and 16,
             // the delays at 20 and 22, and the two ops at 24 and 25.
-            byte[] b = new byte[26];
+            byte[] b = new byte[length];
             System.Array.Copy(System.BitConverter.GetBytes(PngLib.ChangeEndian(seq_no)), 0, b, 0, 4);
             // The Rect values are truncated to int before the byte swap; the result has the same
             // bit pattern as the unsigned field on disk.
