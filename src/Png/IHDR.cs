@@ -17,7 +17,7 @@ namespace Png
 
         public uint w;
         public uint h;
-        public byte bpp;
+        public byte bit_depth;
         public byte color_type;
         public byte comp_type;
         public byte filter_type;
@@ -35,7 +35,7 @@ namespace Png
         {
             w = PngLib.ChangeEndian(reader.ReadUInt32());
             h = PngLib.ChangeEndian(reader.ReadUInt32());
-            bpp = reader.ReadByte();
+            bit_depth = reader.ReadByte();
             color_type = reader.ReadByte();
             comp_type = reader.ReadByte();
             filter_type = reader.ReadByte();
@@ -51,7 +51,7 @@ namespace Png
             byte[] b = new byte[length];
             Array.Copy(BitConverter.GetBytes(PngLib.ChangeEndian(w)), 0, b, 0, sizeof(int));
             Array.Copy(BitConverter.GetBytes(PngLib.ChangeEndian(h)), 0, b, sizeof(int), sizeof(int));
-            b[8] = bpp;
+            b[8] = bit_depth;
             b[9] = color_type;
             b[10] = comp_type;
             b[11] = filter_type;

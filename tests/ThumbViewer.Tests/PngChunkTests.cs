@@ -57,10 +57,10 @@ namespace ThumbViewer.Tests
         [Fact]
         public void IhdrAndActlRoundTrip()
         {
-            var ihdr = new IHDR { w = 640, h = 0x01020304, bpp = 8, color_type = 6, comp_type = 0, filter_type = 0, interlace_type = 1 };
+            var ihdr = new IHDR { w = 640, h = 0x01020304, bit_depth = 8, color_type = 6, comp_type = 0, filter_type = 0, interlace_type = 1 };
             var reader = CheckFrame(Written(ihdr.Write), "IHDR");
             var back = new IHDR(reader);
-            Assert.Equal((640u, 0x01020304u, (byte)8, (byte)6, (byte)1), (back.w, back.h, back.bpp, back.color_type, back.interlace_type));
+            Assert.Equal((640u, 0x01020304u, (byte)8, (byte)6, (byte)1), (back.w, back.h, back.bit_depth, back.color_type, back.interlace_type));
             Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
 
             var actl = new acTL { frame_num = 12, repeat_num = 3 };
