@@ -43,13 +43,13 @@ namespace Apng
 
 			try
 			{
-				// Both tasks start under the lock, so the decoder never sees t1 unassigned.
+				// Both tasks start under the lock, so the decoder never sees read_task unassigned.
 				lock (exclusive)
 				{
 					// フレーム生成
-					t1	= Task.Run(() => OpenRawFrame(reader));
+					read_task	= Task.Run(() => OpenRawFrame(reader));
 					// フレーム生成時に同時にデコード
-					t2	= Task.Run(() => RawFrameThread(thread_num));
+					decode_task	= Task.Run(() => RawFrameThread(thread_num));
 				}
 
 				int i = 0;
@@ -62,7 +62,7 @@ namespace Apng
 						if (raw_frames.ElementAtOrDefault(i) == null)
 						{
 							// フレーム生成+ デコード完了チェック
-							if (t2.IsCompleted)
+							if (decode_task.IsCompleted)
 							{
 								break;
 							}
@@ -139,7 +139,7 @@ namespace Apng
 				}
 
 				// 完了チェック
-				if (t1.IsCompleted && t1.Result && t2.IsCompleted && t2.Result)
+				if (read_task.IsCompleted && read_task.Result && decode_task.IsCompleted && decode_task.Result)
 				{
 					return true;
 				}
@@ -162,17 +162,17 @@ namespace Apng
 			{
 				// The reader and decoder may still run after an exception, so both are waited for
 				// before the shared state is reset for the next Open.
-				Task.WaitAll(t1, t2);
+				Task.WaitAll(read_task, decode_task);
 				ihdr	= null;
 				idat_list.Clear();
 				fdat_list.Clear();
 				fctl_list.Clear();
 				raw_frames.Clear();
 
-				t1.Dispose();
-				t2.Dispose();
-				t1		= null;
-				t2		= null;
+				read_task.Dispose();
+				decode_task.Dispose();
+				read_task	= null;
+				decode_task	= null;
 			}
 		}
 
@@ -305,7 +305,7 @@ namespace Apng
 							lock (exclusive)
 							{
 								// フレーム生成完了チェック
-								if (t1.IsCompleted)
+								if (read_task.IsCompleted)
 								{
 									if (fctl_list.Count <= master_index)
 									{
@@ -398,8 +398,8 @@ namespace Apng
 		/// Guards the lists and task fields shared by the three threads.
 		/// </summary>
 		private static object				exclusive	= new object();
-		private static Task<bool>			t1			= null;
-		private static Task<bool>			t2			= null;
+		private static Task<bool>			read_task	= null;
+		private static Task<bool>			decode_task	= null;
 		private static List<fcTL>			fctl_list	= new List<fcTL>();
 		private static List<IDAT>			idat_list	= new List<IDAT>();
 		private static List<List<fdAT>>		fdat_list	= new List<List<fdAT>>();
