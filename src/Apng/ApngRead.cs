@@ -349,8 +349,8 @@ namespace Apng
 							ms.Position		= 0;
 							// OnLoad decodes immediately, so the stream can be reused, and Freeze
 							// lets the UI thread read the frame.
-							var		bitmap	= new PngBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-							bitmap.Frames[0].Freeze();
+							var		decoder	= new PngBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+							decoder.Frames[0].Freeze();
 
 							lock (exclusive)
 							{
@@ -358,7 +358,7 @@ namespace Apng
 								{
 									raw_frames.Add(null);
 								}
-								raw_frames[index]	= bitmap.Frames[0];
+								raw_frames[index]	= decoder.Frames[0];
 							}
 						}
 					}
