@@ -43,13 +43,13 @@ namespace Apng
 
 			try
 			{
-				// Both tasks start under the lock, so the decoder never sees t1 unassigned.
+				// Both tasks start under the lock, so the decoder never sees read_task unassigned.
 				lock (exclusive)
 				{
 					// フレーム生成
-					t1	= Task.Run(() => OpenRawFrame(reader));
+					read_task	= Task.Run(() => OpenRawFrame(reader));
 					// フレーム生成時に同時にデコード
-					t2	= Task.Run(() => RawFrameThread(thread_num));
+					decode_task	= Task.Run(() => RawFrameThread(thread_num));
 				}
 
 				int i = 0;
@@ -62,7 +62,7 @@ namespace Apng
 						if (raw_frames.ElementAtOrDefault(i) == null)
 						{
 							// フレーム生成+ デコード完了チェック
-							if (t2.IsCompleted)
+							if (decode_task.IsCompleted)
 							{
 								break;
 							}
@@ -89,7 +89,7 @@ namespace Apng
 
 						// Blend op 0 (source) clears the region, so the frame replaces the canvas
 						// instead of compositing over it.
-						if ((byte)fctl_list[i].blend_op == 0)
+						if (fctl_list[i].blend_op == BlendOp.Source)
 						{
 							clear	= Geometry.Combine(clear, new RectangleGeometry(fctl_list[i].rc), GeometryCombineMode.Union, null);
 						}
@@ -139,7 +139,7 @@ namespace Apng
 				}
 
 				// 完了チェック
-				if (t1.IsCompleted && t1.Result && t2.IsCompleted && t2.Result)
+				if (read_task.IsCompleted && read_task.Result && decode_task.IsCompleted && decode_task.Result)
 				{
 					return true;
 				}
@@ -162,17 +162,17 @@ namespace Apng
 			{
 				// The reader and decoder may still run after an exception, so both are waited for
 				// before the shared state is reset for the next Open.
-				Task.WaitAll(t1, t2);
+				Task.WaitAll(read_task, decode_task);
 				ihdr	= null;
 				idat_list.Clear();
 				fdat_list.Clear();
 				fctl_list.Clear();
 				raw_frames.Clear();
 
-				t1.Dispose();
-				t2.Dispose();
-				t1		= null;
-				t2		= null;
+				read_task.Dispose();
+				decode_task.Dispose();
+				read_task	= null;
+				decode_task	= null;
 			}
 		}
 
@@ -214,24 +214,24 @@ namespace Apng
 					// 解析
 					type	= reader.ReadUInt32();
 					// The type is read little-endian, so the first letter sits in the low byte.
-					if (type == (((uint)'I') | ((uint)'E' << 8) | ((uint)'N' << 16) | ((uint)'D' << 24)))
+					if (type == IEND.IntChunk)
 					{
 						break;
 					}
 
 					switch (type)
 					{
-					case ((uint)'a') | ((uint)'c' << 8) | ((uint)'T' << 16) | ((uint)'L' << 24):
+					case acTL.IntChunk:
 						// acTLがあるファイルのみApngと判定
 						actl_chunk	= true;
 						// The extra 4 bytes skip the CRC.
 						reader.BaseStream.Position	+= length + 4;
 						break;
-					case ((uint)'I') | ((uint)'H' << 8) | ((uint)'D' << 16) | ((uint)'R' << 24):
+					case IHDR.IntChunk:
 						// Png用
 						ihdr	= new IHDR(reader);
 						break;
-					case ((uint)'I') | ((uint)'D' << 8) | ((uint)'A' << 16) | ((uint)'T' << 24):
+					case IDAT.IntChunk:
 						// Png用
 						if (!actl_chunk)
 						{
@@ -251,7 +251,7 @@ namespace Apng
 							reader.BaseStream.Position	+= length + 4;
 						}
 						break;
-					case ((uint)'f') | ((uint)'c' << 8) | ((uint)'T' << 16) | ((uint)'L' << 24):
+					case fcTL.IntChunk:
 						// The fdAT list is added before its fcTL, so every index the decoder sees
 						// has one.
 						lock (exclusive)
@@ -260,7 +260,7 @@ namespace Apng
 							fctl_list.Add(new fcTL(reader));
 						}
 						break;
-					case ((uint)'f') | ((uint)'d' << 8) | ((uint)'A' << 16) | ((uint)'T' << 24):
+					case fdAT.IntChunk:
 						fdat_list.Last().Add(new fdAT(reader, length));
 						break;
 					default:
@@ -305,7 +305,7 @@ namespace Apng
 							lock (exclusive)
 							{
 								// フレーム生成完了チェック
-								if (t1.IsCompleted)
+								if (read_task.IsCompleted)
 								{
 									if (fctl_list.Count <= master_index)
 									{
@@ -349,8 +349,8 @@ namespace Apng
 							ms.Position		= 0;
 							// OnLoad decodes immediately, so the stream can be reused, and Freeze
 							// lets the UI thread read the frame.
-							var		bitmap	= new PngBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-							bitmap.Frames[0].Freeze();
+							var		decoder	= new PngBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+							decoder.Frames[0].Freeze();
 
 							lock (exclusive)
 							{
@@ -358,7 +358,7 @@ namespace Apng
 								{
 									raw_frames.Add(null);
 								}
-								raw_frames[index]	= bitmap.Frames[0];
+								raw_frames[index]	= decoder.Frames[0];
 							}
 						}
 					}
@@ -398,8 +398,8 @@ namespace Apng
 		/// Guards the lists and task fields shared by the three threads.
 		/// </summary>
 		private static object				exclusive	= new object();
-		private static Task<bool>			t1			= null;
-		private static Task<bool>			t2			= null;
+		private static Task<bool>			read_task	= null;
+		private static Task<bool>			decode_task	= null;
 		private static List<fcTL>			fctl_list	= new List<fcTL>();
 		private static List<IDAT>			idat_list	= new List<IDAT>();
 		private static List<List<fdAT>>		fdat_list	= new List<List<fdAT>>();

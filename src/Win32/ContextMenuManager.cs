@@ -31,7 +31,7 @@ namespace Win32
                 items = Win32API.SHCreateShellItemArrayFromIDLists(pidlList.Length, pidlList);
 
                 context_menu = items.BindToHandler(IntPtr.Zero, ref Guids.BHID_SFUIObject, ref Guids.IID_IContextMenu) as IContextMenu;
-                var collection = PresentationSource.FromVisual(Application.Current.MainWindow) as HwndSource;
+                var source = PresentationSource.FromVisual(Application.Current.MainWindow) as HwndSource;
 
                 menu = Win32API.CreatePopupMenu();
                 // Command IDs start at 1 and stop at 0x7FFF, so a result of zero always means
@@ -74,7 +74,7 @@ namespace Win32
                     TPM.LEFTALIGN | TPM.LEFTBUTTON | TPM.RETURNCMD,
                     System.Windows.Forms.Cursor.Position.X,
                     System.Windows.Forms.Cursor.Position.Y,
-                    collection.Handle,
+                    source.Handle,
                     IntPtr.Zero);
 
                 if (0 < result)
@@ -188,7 +188,7 @@ namespace Win32
             IFileOperation fo = null;
             try
             {
-                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
                 if (fo == null)
                 {
                     return;
@@ -218,7 +218,7 @@ namespace Win32
             IFileOperation fo = null;
             try
             {
-                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
                 if (fo == null)
                 {
                     return false;
@@ -249,7 +249,7 @@ namespace Win32
             IFileOperation fo = null;
             try
             {
-                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+                fo = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
                 if (fo == null)
                 {
                     return;
@@ -260,7 +260,7 @@ namespace Win32
                 {
                     foreach (var target in targets)
                     {
-                        fo.NewItem(dst, 16u, target, null, null);
+                        fo.NewItem(dst, (uint)System.IO.FileAttributes.Directory, target, null, null);
                     }
                 }
                 else

@@ -202,7 +202,7 @@ namespace ThumbViewer.ViewModels
 		/// <summary>
 		/// タブ削除
 		/// </summary>
-		private void RemoveTag(object target)
+		private void RemoveTab(object target)
 		{
 			// The last tab can never be removed, so cur_tab is never left without a tab.
 			if (TabList.Count <= 1)
@@ -271,8 +271,7 @@ namespace ThumbViewer.ViewModels
 		{
 			if (Setting.ShowExif.Value)
 			{
-				var item1 = cur_tab.FocusItem1;
-				Exif.SetExif(item1?.FullPath, cur_tab.ArchiveRoot);
+				Exif.SetExif(cur_tab.FocusItem1?.FullPath, cur_tab.ArchiveRoot);
 			}
 			else
 			{
@@ -326,7 +325,7 @@ namespace ThumbViewer.ViewModels
 		/// </summary>
 		private void OnTabClose(object tab)
 		{
-			RemoveTag(tab);
+			RemoveTab(tab);
 		}
 		#endregion
 
@@ -535,7 +534,7 @@ namespace ThumbViewer.ViewModels
 								if (!(e.Data is System.Runtime.InteropServices.ComTypes.IDataObject iDataObject))
 									return;
 
-								operation = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_IFileOperation)) as IFileOperation;
+								operation = Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.CLSID_FileOperation)) as IFileOperation;
 								if (Setting.DragAct == FileDragAction.移動)
 									operation.MoveItems(iDataObject, dst_node.Shell);
 								else
@@ -933,10 +932,10 @@ namespace ThumbViewer.ViewModels
 		/// <summary>
 		/// ブックマーク登録削除
 		/// </summary>
-		private void AddBookmark(bool how)
+		private void AddBookmark(bool add)
 		{
 			string path = cur_tab.SelNode.TreePath;
-			if (how)
+			if (add)
 			{
 				Setting.ExternalTool.AddBookmark(path);
 			}
@@ -980,9 +979,9 @@ namespace ThumbViewer.ViewModels
 				case FileKeyAction.ブックマーク8に移動:
 				case FileKeyAction.ブックマーク9に移動:
 					// The bookmark-jump actions are assumed to have consecutive enum values, so
-					// subtracting 502 turns the first into index 0. Changing the enum numbering
+					// subtracting the first one turns it into index 0. Changing the enum numbering
 					// breaks this mapping.
-					await ExecuteBookmark((int)act - 502);
+					await ExecuteBookmark(act - FileKeyAction.ブックマーク1に移動);
 					break;
 
 				case FileKeyAction.ディスプレイOFF:
@@ -1006,7 +1005,7 @@ namespace ThumbViewer.ViewModels
 					break;
 
 				case FileKeyAction.タブを削除:
-					RemoveTag(cur_tab);
+					RemoveTab(cur_tab);
 					break;
 
 				case FileKeyAction.タブをコピー:
