@@ -905,10 +905,10 @@ namespace ThumbViewer.ViewModels
         /// <summary>
         /// [メソッド] すべてのアイテムを選択/解除する
         /// </summary>
-        private void SelectAll(bool how)
+        private void SelectAll(bool select)
         {
             foreach (var item in list_model)
-                item.IsSelected.Value = how;
+                item.IsSelected.Value = select;
         }
 
         /// <summary>
